@@ -216,8 +216,9 @@ internal static class SlyHook
             new Thread(delegate()
             {
                 // If the parent process is already gone, the exception is swallowed and the server
-                // exits at once.
-                try { Process.GetProcessById(parent).WaitForExit(); } catch { }
+                // exits at once. Mono's WaitForExit returns at once for a process that is not its
+                // child, so HasExited is then polled.
+                try { Process p = Process.GetProcessById(parent); p.WaitForExit(); while (!p.HasExited) Thread.Sleep(1000); } catch { }
                 Environment.Exit(0);
             }) { IsBackground = true }.Start();
         // Without --lan only loopback is bound. With it, a dual-mode IPv6 socket takes IPv4 and
