@@ -10,113 +10,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
-/// <summary>
-/// Passed by reference to SherpaOnnxCreateOfflineTts, so the native side reads these fields by
-/// position. Field order, types and sizes here and in the nested structs must not change.
-/// </summary>
-[StructLayout(LayoutKind.Sequential)]
-struct TtsConfig {
-    public OfflineTtsModelConfig model;
-    public IntPtr rule_fsts, rule_fars;
-    public int max_num_sentences;
-    public float silence_scale;
-}
-
-[StructLayout(LayoutKind.Sequential)]
-struct OfflineTtsModelConfig {
-    public OfflineTtsVitsModelConfig vits;
-    public int num_threads;
-    public int debug;
-    public IntPtr provider;
-    public OfflineTtsKokoroModelConfig kokoro;
-    public OfflineTtsSupertonicModelConfig supertonic;
-}
-
-[StructLayout(LayoutKind.Sequential)]
-struct OfflineTtsVitsModelConfig {
-    public IntPtr model, lexicon, tokens, data_dir, dict_dir;
-    public float noise_scale, noise_scale_w, length_scale;
-}
-
-[StructLayout(LayoutKind.Sequential)]
-struct OfflineTtsKokoroModelConfig {
-    public IntPtr model, voices, tokens, data_dir;
-    public float length_scale;
-    public IntPtr dict_dir, lexicon, lang;
-}
-
-[StructLayout(LayoutKind.Sequential)]
-struct OfflineTtsSupertonicModelConfig {
-    public IntPtr duration_predictor, text_encoder, vector_estimator, vocoder;
-    public IntPtr tts_json, unicode_indexer, voice_style;
-}
-
-[StructLayout(LayoutKind.Sequential)]
-struct Audio {
-    public IntPtr samples;
-    public int n, sample_rate;
-}
-
-[StructLayout(LayoutKind.Sequential)]
-struct WAVEFORMATEX {
-    public ushort wFormatTag, nChannels;
-    public uint nSamplesPerSec, nAvgBytesPerSec;
-    public ushort nBlockAlign, wBitsPerSample, cbSize;
-}
-
-[StructLayout(LayoutKind.Sequential)]
-struct WAVEHDR {
-    public IntPtr lpData;
-    public uint dwBufferLength, dwBytesRecorded, dwUser, dwFlags, dwLoops;
-    public IntPtr lpNext;
-    public IntPtr reserved;
-}
-
-static class Native {
-    const string A = "sherpa-onnx-c-api";
-
-    [DllImport(A)] public static extern IntPtr SherpaOnnxCreateOfflineTts(ref TtsConfig c);
-    [DllImport(A)] public static extern IntPtr SherpaOnnxOfflineTtsGenerate(IntPtr h, byte[] text, int sid, float speed);
-    [DllImport(A)] public static extern void SherpaOnnxDestroyOfflineTtsGeneratedAudio(IntPtr a);
-    [DllImport(A)] public static extern void SherpaOnnxDestroyOfflineTts(IntPtr h);
-    [DllImport("kernel32", SetLastError = true)] public static extern bool SetDllDirectory(string dir);
-    [DllImport("winmm.dll")] public static extern int waveOutOpen(out IntPtr h, uint dev, ref WAVEFORMATEX f, IntPtr cb, IntPtr inst, uint flags);
-    [DllImport("winmm.dll")] public static extern int waveOutPrepareHeader(IntPtr h, IntPtr hdr, int size);
-    [DllImport("winmm.dll")] public static extern int waveOutWrite(IntPtr h, IntPtr hdr, int size);
-    [DllImport("winmm.dll")] public static extern int waveOutReset(IntPtr h);
-    [DllImport("winmm.dll")] public static extern int waveOutUnprepareHeader(IntPtr h, IntPtr hdr, int size);
-    [DllImport("winmm.dll")] public static extern int waveOutClose(IntPtr h);
-    [DllImport("winmm.dll")] public static extern int waveOutPause(IntPtr h);
-    [DllImport("winmm.dll")] public static extern int waveOutRestart(IntPtr h);
-}
-
-sealed class Spec {
-    public string Eng = "", Key = "";
-    public Dictionary<string, string> P = new Dictionary<string, string>();
-    public string G(string k) { string v; return P.TryGetValue(k, out v) ? v : ""; }
-}
-
-sealed class Pcm {
-    public float[] D = new float[0];
-    public int R;
-}
-
-sealed class Job {
-    public int Gen, Seq, Sid, Vol, Start;
-    public float Speed, Base = 1f;
-    public Spec M;
-    public string Text;
-    public bool Preload;
-    public System.Diagnostics.Stopwatch Age;
-}
-
-sealed class Clip {
-    public int Gen, Seq, Vol, Idx;
-    public Pcm Audio;
-    public bool Last, Failed, First;
-    public System.Diagnostics.Stopwatch Age;
-}
-
 static class Program {
     static Dictionary<string, string> cfg = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     static readonly object stLock = new object();
@@ -756,6 +649,11 @@ static class Program {
         }
         if (args.Length < 1) return 1;
         if (!EvviVia.ProGate.Pass(EvviVia.ProGate.DataArg(args), "SlyTts")) return 9;
+        return Serve(args);
+    }
+
+    // The helper itself, once the licence gate has let it start.
+    static int Serve(string[] args) {
         work = args[0];
         stateFile = Path.Combine(work, "state.txt");
         try {
@@ -774,7 +672,9 @@ static class Program {
         if (args.Length > 1) int.TryParse(args[1], out parent);
         if (parent > 0) {
             var watch = new Thread(delegate() {
-                try { Process.GetProcessById(parent).WaitForExit(); } catch { }
+                // Mono's WaitForExit returns at once for a process that is not its child, so
+                // HasExited is then polled.
+                try { Process p = Process.GetProcessById(parent); p.WaitForExit(); while (!p.HasExited) Thread.Sleep(500); } catch { }
                 System.Environment.Exit(0);
             });
             watch.IsBackground = true;
@@ -782,7 +682,7 @@ static class Program {
         }
         // Must run before the first sherpa-onnx call, because P/Invoke loads the library on first
         // use.
-        if (!fake) { string libDir = C("lib", ""); if (libDir != "") Native.SetDllDirectory(libDir); }
+        if (!fake) { string libDir = C("lib", ""); if (libDir != "") try { Native.SetDllDirectory(libDir); } catch (EntryPointNotFoundException) { } catch (DllNotFoundException) { } }
         // Signalled when a request arrives; otherwise the request directory is scanned every 500 ms.
         var reqEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\SlyTtsReq_" + tag);
 
