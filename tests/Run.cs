@@ -13,7 +13,8 @@ static class Run
 
     public static string Dir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
 
-    public static Process Start(string exe, string args, IDictionary<string, string> env = null, string stdin = null)
+    // stdin is written and closed; with open, the input stays open for the test to write to.
+    public static Process Start(string exe, string args, IDictionary<string, string> env = null, string stdin = null, bool open = false)
     {
         string path = Path.Combine(Dir, exe);
         var psi = new ProcessStartInfo(OnMono ? "mono" : path, OnMono ? "\"" + path + "\" " + args : args)
@@ -27,7 +28,7 @@ static class Run
         if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
         Process p = Process.Start(psi);
         if (stdin != null) p.StandardInput.Write(stdin);
-        p.StandardInput.Close();
+        if (!open) p.StandardInput.Close();
         return p;
     }
 

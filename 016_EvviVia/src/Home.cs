@@ -50,7 +50,8 @@ internal class Home
 
     public Home(string dir, string engineExe)
     {
-        this.dir = dir;
+        // A full path, since the engine is handed paths inside this folder while it runs in it.
+        this.dir = Path.GetFullPath(dir);
         this.engineExe = engineExe;
         NetworkChange.NetworkAddressChanged += delegate { NetChangedSoon(); };
         NetworkChange.NetworkAvailabilityChanged += delegate { NetChangedSoon(); };
@@ -82,8 +83,11 @@ internal class Home
                 case "sense": WriteEngine("sense " + Int(c, "ep") + " " + (Bool(c, "on") ? 1 : 0)); break;
                 case "reachable": WriteEngine("reachable " + Int(c, "ep") + " " + (Bool(c, "on") ? 1 : 0)); break;
                 case "stop":
-                    lock (gate) { wanted = false; StopEngine(); }
-                    SendEngine("stopped", "");
+                    // A running engine reports its own end (OnEngineExit); one that was not
+                    // running is reported here.
+                    bool ran;
+                    lock (gate) { wanted = false; ran = engine != null; StopEngine(); }
+                    if (!ran) SendEngine("stopped", "");
                     break;
                 case "reset": Reset(); break;
                 case "open": WriteEngine("open"); break;

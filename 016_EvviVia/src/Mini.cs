@@ -68,11 +68,15 @@ internal class NetInfo
         n.Ipv4 = p.UnicastAddresses.First(u => u.Address.AddressFamily == AddressFamily.InterNetwork).Address.ToString();
 
         IPv6InterfaceProperties v6 = null;
-        try { v6 = p.GetIPv6Properties(); } catch { }
+        // Mono has no IPv6 properties: there the link-local address's scope id names the interface.
+        int v6Index = -1;
+        try { v6 = p.GetIPv6Properties(); v6Index = v6.Index; }
+        catch (NotImplementedException) { v6Index = p.UnicastAddresses.Where(u => u.Address.IsIPv6LinkLocal).Select(u => (int)u.Address.ScopeId).FirstOrDefault(); }
+        catch { }
         // Only addresses in the "Preferred" state, link-local ones first, at most four.
         var ipv6 = p.UnicastAddresses
             .Where(u => u.Address.AddressFamily == AddressFamily.InterNetworkV6
-                        && u.DuplicateAddressDetectionState == DuplicateAddressDetectionState.Preferred)
+                        && Preferred(u))
             .OrderBy(u => u.Address.IsIPv6LinkLocal ? 0 : 1)
             .Take(4)
             .Select(u => {
@@ -82,9 +86,9 @@ internal class NetInfo
                 var a = u.Address;
                 return new IPAddress(a.GetAddressBytes()).ToString(); })
             .ToList();
-        // v6 is null when IPv6 is not bound to the adapter. An empty list means no address has
+        // v6Index stays -1 when IPv6 is not bound to the adapter. An empty list means no address has
         // reached the Preferred state.
-        if (v6 == null || ipv6.Count == 0)
+        if (v6Index < 0 || ipv6.Count == 0)
         {
             n.Why = "IPv6 is switched off on " + pick.Name + " (Matter needs it: Network Connections > " + pick.Name + " > Properties > Internet Protocol Version 6)";
             return n;
@@ -92,9 +96,16 @@ internal class NetInfo
         n.Ipv6 = ipv6;
         // This is the IPv6 interface index, which need not equal the IPv4 index. Describe prints
         // both.
-        n.IfIndex = v6.Index;
+        n.IfIndex = v6Index;
         n.Ok = true;
         return n;
+    }
+
+    // Mono does not know the address states: there every address counts as preferred.
+    static bool Preferred(UnicastIPAddressInformation u)
+    {
+        try { return u.DuplicateAddressDetectionState == DuplicateAddressDetectionState.Preferred; }
+        catch (NotImplementedException) { return true; }
     }
 
     // Everything Windows knows about its own adapters, one line per adapter.
@@ -123,7 +134,7 @@ internal class NetInfo
                     && (u.Address.GetAddressBytes()[0] & 0xFE) == 0xFC);
                 // Whatever is neither link-local nor unique local is counted here.
                 int global = v6.Count - linklocal - uniquelocal;
-                int usable = v6.Count(u => u.DuplicateAddressDetectionState == DuplicateAddressDetectionState.Preferred);
+                int usable = v6.Count(Preferred);
                 o.Add(string.Format("adapter '{0}' type {1} interface {2}/{3}: IPv4 gateway {4}, IPv4 {5}, IPv6 {6} link-local + {7} unique local + {8} global ({9} usable), multicast {10}",
                     a.Name, a.NetworkInterfaceType, v4i, v6i, gw ? "yes" : "no",
                     p.UnicastAddresses.Any(u => u.Address.AddressFamily == AddressFamily.InterNetwork) ? "yes" : "no",

@@ -13,6 +13,15 @@ static class Program
     [STAThread]
     static int Main(string[] args)
     {
+        string data = EvviVia.ProGate.DataArg(args);
+        if (!string.IsNullOrEmpty(data)) EvviVia.Log.Init(data);
+        if (!EvviVia.ProGate.Pass(data, "SlyHome")) return 9;
+        return Run(args);
+    }
+
+    // The helper itself, once the licence gate has let it start.
+    static int Run(string[] args)
+    {
         string dir = null, engine = null;
         long host = 0;
         int parentPid = 0;
@@ -24,10 +33,6 @@ static class Program
             else if (a == "--host" && i + 1 < args.Length) host = long.Parse(args[++i]);
             else if (a == "--parent" && i + 1 < args.Length) parentPid = int.Parse(args[++i]);
         }
-
-        string data = EvviVia.ProGate.DataArg(args);
-        if (!string.IsNullOrEmpty(data)) EvviVia.Log.Init(data);
-        if (!EvviVia.ProGate.Pass(data, "SlyHome")) return 9;
 
         if (string.IsNullOrEmpty(dir))
         {
