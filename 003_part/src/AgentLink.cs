@@ -148,7 +148,9 @@ internal static class AgentLink
     // folder left behind by an agent that is no longer running is not used.
     public static IntPtr FindHost()
     {
-        IntPtr w = FindWindow("AutoHotkey", "SlyPilot_IPC_Host");
+        IntPtr w;
+        // Mono has neither user32 nor kernel32: there no window and no mutex are found.
+        try { w = FindWindow("AutoHotkey", "SlyPilot_IPC_Host"); } catch (TypeLoadException) { return IntPtr.Zero; }
         if (w != IntPtr.Zero) return w;
         // 0x100000 is SYNCHRONIZE access, which is enough to test whether the mutex exists. The
         // handle is closed straight away.
@@ -247,12 +249,12 @@ internal static class AgentLink
         // at once.
         bool file_q = (host.ToInt64() <= 0 && QueueDir != "");
         // On the message route the reply file goes under the temp folder.
-        string qdir = file_q ? QueueDir : Path.Combine(Path.GetTempPath().TrimEnd('\\'), "SlyPilot\\agent");
+        string qdir = file_q ? QueueDir : Path.Combine(Path.GetTempPath().TrimEnd('\\'), "SlyPilot", "agent");
         try { Directory.CreateDirectory(qdir); } catch (Exception) { }
         int pid = Process.GetCurrentProcess().Id;
         // The pid plus the stamp keeps reply names apart across processes and across requests
         // within one process.
-        string reply = qdir + "\\reply_" + pid.ToString() + "_" + NextStamp() + ".json";
+        string reply = Path.Combine(qdir, "reply_" + pid.ToString() + "_" + NextStamp() + ".json");
 
         StringBuilder payload = new StringBuilder(reply);
         payload.Append((char)0x1E);            // between reply file and argv
@@ -273,7 +275,7 @@ internal static class AgentLink
         // .req so the agent only ever sees a complete request.
         if (file_q)
         {
-            string tmp = qdir + "\\req_" + pid.ToString() + "_" + NextStamp() + ".tmp";
+            string tmp = Path.Combine(qdir, "req_" + pid.ToString() + "_" + NextStamp() + ".tmp");
             try
             {
                 File.WriteAllText(tmp, msg, new UTF8Encoding(false));

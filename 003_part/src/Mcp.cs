@@ -344,7 +344,7 @@ static class Mcp
     {
         // For example %TEMP%\SlyPilot\agent; a trailing backslash in the temp path is dropped
         // first.
-        return System.IO.Path.Combine(System.IO.Path.GetTempPath().TrimEnd('\\'), "SlyPilot\\agent");
+        return System.IO.Path.Combine(System.IO.Path.GetTempPath().TrimEnd('\\'), "SlyPilot", "agent");
     }
 
     // One tool call. The progressToken the client sent is used for the long ones, and for a dialog
@@ -415,7 +415,7 @@ static class Mcp
             // The tick count and the sequence number are joined as text: tick 123456 and shot 7
             // give mcp_shot_1234567.png. Under a task, the file stays until TaskAdvance has read
             // it.
-            shot = dir + "\\mcp_shot_" + (uint)Environment.TickCount + shotSeq + ".png";
+            shot = Path.Combine(dir, "mcp_shot_" + (uint)Environment.TickCount + shotSeq + ".png");
             flags.Add("--out");
             flags.Add(shot);
         }
@@ -1298,7 +1298,7 @@ static class Mcp
     {
         // The first file found wins: the skill folder beside the program, then the one a level up.
         // An unreadable file falls through to the next.
-        string[] hits = {Path.Combine(AgentLink.ExeDir, "skills\\slypilot\\references\\cli-commands.md"), Path.Combine(AgentLink.ExeDir, "..\\skills\\slypilot\\references\\cli-commands.md")};
+        string[] hits = {Path.Combine(AgentLink.ExeDir, "skills", "slypilot", "references", "cli-commands.md"), Path.Combine(AgentLink.ExeDir, "..", "skills", "slypilot", "references", "cli-commands.md")};
         foreach (string path in hits)
         {
             if (File.Exists(path))
@@ -1425,7 +1425,7 @@ static class Mcp
 
     static string SkillDir()
     {
-        return Path.Combine(AgentLink.ExeDir, "skills\\slypilot");
+        return Path.Combine(AgentLink.ExeDir, "skills", "slypilot");
     }
 
     // A case-insensitive character-by-character sort, the same on every machine.
@@ -1451,7 +1451,7 @@ static class Mcp
         string dir = SkillDir();
         List<string> list = new List<string>();
         // Without SKILL.md the folder is not a skill, and nothing is listed.
-        if (!File.Exists(dir + "\\SKILL.md"))
+        if (!File.Exists(Path.Combine(dir, "SKILL.md")))
         {
             return list;
         }
@@ -1549,7 +1549,7 @@ static class Mcp
         JArr resources = new JArr();
         foreach (string rel in rels)
         {
-            string path = dir + "\\" + rel;
+            string path = Path.Combine(dir, rel);
             string digest = Sha256File(path);
             // A file whose digest cannot be computed is left out of the list.
             if (digest != "")
@@ -1563,7 +1563,7 @@ static class Mcp
         }
         JObj entry = new JObj();
         entry["uri"] = SkillUri("SKILL.md");
-        entry["frontmatter"] = SkillFrontmatter(File.ReadAllText(dir + "\\SKILL.md", new UTF8Encoding(false)));
+        entry["frontmatter"] = SkillFrontmatter(File.ReadAllText(Path.Combine(dir, "SKILL.md"), new UTF8Encoding(false)));
         entry["resources"] = resources;
         return entry;
     }
@@ -1576,7 +1576,7 @@ static class Mcp
         {
             if (SkillUri(rel) == uri)
             {
-                text = File.ReadAllText(SkillDir() + "\\" + rel, new UTF8Encoding(false));
+                text = File.ReadAllText(Path.Combine(SkillDir(), rel), new UTF8Encoding(false));
                 mime = Regex.IsMatch(rel, @"\.md$", RegexOptions.IgnoreCase) ? "text/markdown" : "text/plain";
                 return true;
             }

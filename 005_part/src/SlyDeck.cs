@@ -268,7 +268,7 @@ static class SlyDeck
                     if (k <= names.Count) nm = Convert.ToString(names[k - 1]);
                 }
                 title = nm != "" ? nm : "Desktop " + k;
-                // Cut to 14 chars: "Code and builds" (15) becomes "Code and build.".
+                // Cut to 14 chars: "Code and builds" (15) becomes "Code and buil.".
                 if (title.Length > 14) title = title.Substring(0, 13) + ".";
                 stateNo = (now == k) ? 1 : 0;
                 break;
@@ -406,7 +406,9 @@ static class SlyDeck
     // Dictation and the hello go to the core's message window as WM_COPYDATA
     static bool Core(string json)
     {
-        IntPtr h = FindWindow("AutoHotkey", "SlyPilot_IPC_Host");
+        IntPtr h;
+        // Mono has no user32: there the core's window is not found.
+        try { h = FindWindow("AutoHotkey", "SlyPilot_IPC_Host"); } catch (TypeLoadException) { return false; }
         if (h == IntPtr.Zero) return false;
         IntPtr m = Marshal.StringToHGlobalUni(json);
         try

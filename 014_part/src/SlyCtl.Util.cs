@@ -32,9 +32,15 @@ internal static class SlyCtl
     /// </summary>
     private static Stream outStream;
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern IntPtr FindWindow(
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "FindWindow")]
+    private static extern IntPtr FindWindowW32(
         string cls, string title);
+
+    // Mono has no user32: there no host window is found.
+    private static IntPtr FindWindow(string cls, string title)
+    {
+        try { return FindWindowW32(cls, title); } catch (TypeLoadException) { return IntPtr.Zero; }
+    }
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern uint RegisterWindowMessage(string name);
@@ -286,10 +292,15 @@ internal static class SlyCtl
         if (outStream != null) return outStream;
         // A usable standard output handle (pipe, file or console) → write there;
         // otherwise attach to the parent console (CONOUT$), else discard
-        if (GetStdHandle(-11) is IntPtr h && h != IntPtr.Zero && h != new IntPtr(-1)
-            && GetFileType(h) != 0) {
-            outStream = Console.OpenStandardOutput();
-            return outStream;
+        try {
+            if (GetStdHandle(-11) is IntPtr h && h != IntPtr.Zero && h != new IntPtr(-1)
+                && GetFileType(h) != 0) {
+                outStream = Console.OpenStandardOutput();
+                return outStream;
+            }
+        } catch (TypeLoadException) {
+            // Mono has no kernel32: its standard output is used as it is.
+            return outStream = Console.OpenStandardOutput();
         }
         // Set before trying to attach, so a failed attach caches the discard stream and is not
         // retried.
