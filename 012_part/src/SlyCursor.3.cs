@@ -241,9 +241,7 @@ static partial class SlyCursor
         List<PointF> q = new List<PointF>();
         for (int t = 0; t < 4; t++)
         {
-            Func<PointF, PointF> tw = z =>
-                P(16 + (z.X - 16) * (float)Math.Cos(t * Math.PI / 2) - (z.Y - 16) * (float)Math.Sin(t * Math.PI / 2),
-                  16 + (z.X - 16) * (float)Math.Sin(t * Math.PI / 2) + (z.Y - 16) * (float)Math.Cos(t * Math.PI / 2));
+            Func<PointF, PointF> tw = new Rotation { Turns = t }.Apply;   // a quarter turn about (0,0) a step, then to (16,16)
             foreach (PointF z in a) q.Add(tw(z)); // one arrowhead per compass point...
             q.Add(tw(P(ht, -ht)));                // ...joined by a corner notch
         }

@@ -121,7 +121,7 @@ static class SlySound
 
     #region Arguments
 
-    static string Arg(string[] a, string name)
+    internal static string Arg(string[] a, string name)
     {
         // The loop stops before the last element, so a[i + 1] always exists. A flag given last
         // counts as absent.
@@ -130,7 +130,7 @@ static class SlySound
         return null;
     }
 
-    static bool HasFlag(string[] a, string name)
+    internal static bool HasFlag(string[] a, string name)
     {
         foreach (var v in a) if (string.Equals(v, name, StringComparison.OrdinalIgnoreCase)) return true;
         return false;
@@ -144,6 +144,42 @@ static class SlySound
     {
         var v = Arg(a, name); double d;
         return v != null && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : def;
+    }
+
+    // One word a job, the file or folder it works on next, then its flags.
+    static int Main(string[] a)
+    {
+        string job = a.Length > 0 ? a[0].ToLowerInvariant() : "", first = a.Length > 1 ? a[1] : null, dest = Arg(a, "--dest");
+        switch (job)
+        {
+            case "check": return Answer(() => Check(first, dest));
+            case "build": return Answer(() => Build(first, dest));
+            case "wav": return Answer(() => WavJson(first));
+            case "tone": return Answer(() => Tone(first, ArgD(a, "--hz", 440), (int)ArgD(a, "--ms", 250), Arg(a, "--kind") ?? "sine", ArgD(a, "--gain", -6)));
+            case "starter": return Answer(() => Starter(first, Arg(a, "--style") ?? "soft"));
+            case "style": return Answer(() => StylePack(first, Arg(a, "--voice"), Arg(a, "--mood"), (int)ArgD(a, "--key", 0), ArgD(a, "--tempo", 1), (int)ArgD(a, "--octave", 0), Arg(a, "--name"), Arg(a, "--id"), Arg(a, "--about")));
+            case "cues": return Answer(() => CutList(first));
+            case "convert": return Answer(() => ConvertAudio(first, dest, HasFlag(a, "--trim"), ArgD(a, "--secs", MaxSeconds), ArgD(a, "--level", 0)));
+            case "edit": return Answer(() => EditWav(first, dest, ArgD(a, "--start", 0), ArgD(a, "--keep", 0), ArgD(a, "--fadein", 0), ArgD(a, "--fadeout", 0), ArgD(a, "--gain", 0)));
+            case "level": return Answer(() => LevelDir(first, ArgD(a, "--level", -20), ArgD(a, "--gain", double.NaN)));
+            case "desktop": return Answer(() => Cues(first, Arg(a, "--kind") ?? "bell", ArgD(a, "--gain", -12)));
+            case "fetch": return Answer(() => Fetch(first, dest, (long)ArgD(a, "--max", MaxArchive), Arg(a, "--sha"), HasFlag(a, "--local")));
+            case "test": return Answer(() => SelfTest() == 0 ? "{\"ok\":true}" : "{\"ok\":false}");
+        }
+        Console.Out.WriteLine("SlySound.exe check <theme> [--dest <folder>] | build <folder> --dest <.slysound> | wav <file> | tone <file> [--hz --ms --kind --gain] | starter <folder> [--style soft|bell]"
+            + " | style <folder> --voice <v> --mood <m> [--key --tempo --octave --name --id --about] | cues <list> | convert <file> --dest <wav> [--trim --secs --level]"
+            + " | edit <wav> --dest <wav> [--start --keep --fadein --fadeout --gain] | level <folder> [--level | --gain] | desktop <folder> [--kind --gain] | fetch <url> --dest <file> [--max --sha --local] | test");
+        return 2;
+    }
+
+    // Prints a job's JSON, or what it threw as its error; 0 when the job went well.
+    internal static int Answer(Func<string> job)
+    {
+        string json;
+        try { json = job(); }
+        catch (Exception e) { json = "{\"ok\":false,\"error\":" + Q(e.GetType().Name + ": " + e.Message) + "}"; }
+        Console.Out.WriteLine(json);
+        return json.StartsWith("{\"ok\":true") ? 0 : 1;
     }
 
     #endregion
