@@ -10,8 +10,8 @@ public sealed class PhraseSpan { public int Start, Len; public string Kind = "";
 /// </summary>
 public sealed class PhraseOpts {
     public bool DayFirst;                         // 03/10 read as 3 Oct (UK) instead of 10 Mar (US)
-    public string KindHint = "";                  // task | event | call | note: biases words that fit many
-    public int DefaultHour = 9;                   // a time word that names none: "at noon"
+    public string KindHint = "";                  // task | event | reminder; call reads as event, note as task
+    public int DefaultHour = 9;                   // the hour of a reminder whose words name a day but no time
     /// <summary>
     /// These are 24-hour clock hours, so 14 means 2 pm.
     /// </summary>

@@ -223,7 +223,7 @@ namespace PriraRa
             if (!info.Valid) { return info.Why != "" ? info.Why : "it is not a SlyPilot calendar backup"; }
             // The trailing separator stops a sibling folder that shares the prefix from passing
             // the StartsWith check below.
-            string root = Path.GetFullPath(PimStore.CalRoot).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(PimStore.CalRoot).TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(PimStore.CalRoot);
             if (replace)
             {

@@ -403,7 +403,7 @@ namespace PriraRa
             {
                 // Stored relative so Undo can rebuild the path against the current root. This
                 // assumes the path lies under root.
-                string rel = path.Substring(root.Length).TrimStart('\\');
+                string rel = path.Substring(root.Length).TrimStart('\\', Path.DirectorySeparatorChar);
                 string tx = group.Value ?? Guid.NewGuid().ToString("N");
                 // Entry format is stamp, path relative to the root, before, after and group id,
                 // separated by tabs. Contents are Base64 so tabs and line breaks in a file cannot
