@@ -297,14 +297,16 @@ internal static class SlyMedia {
         if (pipe == "") { return 2; }
         try { Directory.CreateDirectory(dir); } catch { }
         PipeSecurity security = new PipeSecurity();
-        security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+        // Mono has no WindowsIdentity.User (nor pipe ACLs): there the pipe is served without the rule.
+        try { security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow)); } catch (NotImplementedException) { security = null; }
         long lastRequest = Environment.TickCount;
         while (true) {
             using (NamedPipeServerStream server = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 8192, 8192, security)) {
                 IAsyncResult wait = server.BeginWaitForConnection(null, null);
                 while (!wait.AsyncWaitHandle.WaitOne(1000)) {
                     if (parentId != 0) {
-                        try { Process.GetProcessById(parentId); } catch { return 0; }
+                        // Mono still finds a parent it has looked up once after it ended: ask HasExited.
+                        try { if (Process.GetProcessById(parentId).HasExited) { return 0; } } catch { return 0; }
                     }
                     if (Environment.TickCount - lastRequest > 3600000L) { return 0; }
                 }
@@ -334,7 +336,7 @@ internal static class SlyMedia {
     static int SelfTest(string[] args) {
         Check(StatusName("Playing") == "playing" && StatusName("Paused") == "paused" && StatusName("Stopped") == "stopped"
             && StatusName("Closed") == "closed" && StatusName("Changing") == "playing" && StatusName("Opened") == "stopped", "status names");
-        Check(J("") == "\"a\\\"b\\\\c\"", "json text");
+        Check(J("a\"b\\c") == "\"a\\\"b\\\\c\"", "json text");
         sim = true;
         dir = Path.Combine(Path.GetTempPath(), "slymedia_test_" + Guid.NewGuid().ToString("N").Substring(0, 8));
         Directory.CreateDirectory(dir);

@@ -362,7 +362,9 @@ internal static class SlyUia
         });
         watchdog.IsBackground = true;
         watchdog.Start();
-        return Handle(a);
+        // Under Mono, Handle itself cannot load (no UIAutomationClient): answer as its own catch does.
+        try { return Handle(a); }
+        catch (Exception ex) { return Finish(false, "error", ex.GetType().Name + ": " + ex.Message); }
     }
 
     // A request line on the pipe: the request, then tab-separated name=value pairs.
@@ -391,7 +393,9 @@ internal static class SlyUia
         int.TryParse(Arg(a, "--parent", "0"), out parent);
         if (pipe == "") return 2;
         var sec = new PipeSecurity();
-        sec.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+        // Mono has no WindowsIdentity.User (nor pipe ACLs): there the pipe is served without the rule.
+        try { sec.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow)); }
+        catch (NotImplementedException) { sec = null; }
         long idle = Environment.TickCount;
         while (true)
         {
@@ -402,7 +406,8 @@ internal static class SlyUia
                 {
                     if (parent != 0)
                     {
-                        try { Process.GetProcessById(parent); }
+                        // Mono still finds a parent it has looked up once after it ended: ask HasExited.
+                        try { if (Process.GetProcessById(parent).HasExited) return 0; }
                         catch (Exception) { return 0; }
                     }
                     if (Environment.TickCount - idle > 600000L) return 0;
