@@ -78,7 +78,7 @@ namespace EvviVia.Dictation
                 // The first read is stamped 1,000,250, the second 1,000,500, and so on.
                 long at = 1000000 + got * 250L;
                 v.Feed(bytes, 44 + off, len, at);
-                if (v.Cut != Vad.CutKind.None)
+                if (v.Cut != 0)
                 {
                     var ck = v.CutChunk(at);
                     // A pending cut may still yield no chunk; only real chunks are numbered.

@@ -22,13 +22,13 @@ namespace EvviVia.Dictation
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder buf, int size, string file);
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern int GetPrivateProfileSection(string section, char[] buf, int size, string file);
         private static string Ini(string file, string section, string key, string def)
-        { StringBuilder sb = new StringBuilder(2048); GetPrivateProfileString(section, key, def, sb, sb.Capacity, file); return sb.ToString(); }
+        { try { StringBuilder sb = new StringBuilder(2048); GetPrivateProfileString(section, key, def, sb, sb.Capacity, file); return sb.ToString(); } catch { return def; } }
         private static List<string> Section(string file, string section)
         {
             // The API fills the buffer with NUL-separated "key=value" lines, and n counts the
             // characters written. Blank entries are dropped.
             List<string> lines = new List<string>(); char[] buf = new char[65536];
-            int n = GetPrivateProfileSection(section, buf, buf.Length, file);
+            int n; try { n = GetPrivateProfileSection(section, buf, buf.Length, file); } catch { n = 0; }
             if (n <= 0) return lines;
             string all = new string(buf, 0, n);
             foreach (string p in all.Split('\0'))

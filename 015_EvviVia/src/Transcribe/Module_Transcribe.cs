@@ -80,8 +80,9 @@ namespace EvviVia.Transcribe {
                         }
                         IMFMediaBuffer buf;
                         s.ConvertToContiguousBuffer(out buf);
-                        IntPtr p; int max, len;
-                        buf.Lock(out p, out max, out len);
+                        IntPtr p; uint max, got;
+                        buf.Lock(out p, out max, out got);
+                        int len = (int)got;
                         var bytes = new byte[len];
                         Marshal.Copy(p, bytes, 0, len);
                         buf.Unlock();
