@@ -238,7 +238,7 @@ namespace ZenriDex
                     }
                     Rect c = rs[0];
                     result.Left = (int)c.Left; result.Top = (int)c.Top;
-                    result.Right = (int)Math.Max(c.Left + 1, c.Left + 1); result.Bottom = (int)c.Bottom;
+                    result.Right = (int)Math.Max(c.Right, c.Left + 1); result.Bottom = (int)c.Bottom;
                     ok = true;
                 }
                 catch (Exception) { }

@@ -111,15 +111,20 @@ internal sealed class Glass
         try
         {
             if (win == null || win.Handle == IntPtr.Zero) return "\"window\":0";
-            uint aff; Native.GetWindowDisplayAffinity(win.Handle, out aff);
-            int ex = Native.GetWindowLong(win.Handle, Native.GWL_EXSTYLE);
-            Native.RECT wr; Native.GetWindowRect(win.Handle, out wr);
+            // Mono has no user32: there the window's affinity, style, place and the screens read empty.
+            uint aff = 0; int ex = 0; Native.RECT wr = new Native.RECT(); string mons = "";
+            try {
+            Native.GetWindowDisplayAffinity(win.Handle, out aff);
+            ex = Native.GetWindowLong(win.Handle, Native.GWL_EXSTYLE);
+            Native.GetWindowRect(win.Handle, out wr);
+            mons = MonitorList();
+            } catch (TypeLoadException) { }
             return "\"window\":1,\"capt\":" + capt
                 + ",\"feed\":" + feedCount + ",\"feedon\":" + (feedView != IntPtr.Zero ? 1 : 0) + ",\"frozen\":" + (frozen ? 1 : 0)
                 + ",\"multi\":" + LastMulti
                 + ",\"tgt\":\"" + mirrorRect.Left + "," + mirrorRect.Top + "," + mirrorRect.Right + "," + mirrorRect.Bottom + "\""
                 + ",\"pt\":\"" + lastPt.X + "," + lastPt.Y + "\""
-                + ",\"mons\":\"" + MonitorList() + "\",\"grid\":" + Spec.Grid + ",\"colour\":\"" + LoupeColour.ToString("X6") + "\",\"regw\":" + Spec.RegW
+                + ",\"mons\":\"" + mons + "\",\"grid\":" + Spec.Grid + ",\"colour\":\"" + LoupeColour.ToString("X6") + "\",\"regw\":" + Spec.RegW
                 + ",\"appbar\":" + (bar.Active ? 1 : 0)
                 + ",\"gx\":" + wr.Left + ",\"gy\":" + wr.Top + ",\"gw\":" + (wr.Right - wr.Left) + ",\"gh\":" + (wr.Bottom - wr.Top)
                 + ",\"mode\":\"" + Spec.Mode + "\""

@@ -92,7 +92,8 @@ internal static class Program {
     string pipe=Get(o,"pipe","ZenriDex");
     int parent=GetI(o,"parent",0); AnnoHost.Parent=parent;
     // If the parent is already gone, GetProcessById throws and the helper exits at once as well.
-    if(parent>0) new Thread(()=>{ try{ Process p=Process.GetProcessById(parent); p.WaitForExit(); } catch(Exception) {} try { glass.Stop(); } catch(Exception) {} Environment.Exit(0); }){IsBackground=true}.Start();
+    // Mono's WaitForExit returns at once for a process that is not its child, so HasExited is then polled.
+    if(parent>0) new Thread(()=>{ try{ Process p=Process.GetProcessById(parent); p.WaitForExit(); while(!p.HasExited) Thread.Sleep(1000); } catch(Exception) {} try { glass.Stop(); } catch(Exception) {} Environment.Exit(0); }){IsBackground=true}.Start();
     HLog.Path=o.ContainsKey("log")?o["log"]:""; HLog.Line("helper "+pipe+" started (process "+Process.GetCurrentProcess().Id+")");
     new Thread(()=>{
       string reported=""; long reportedSince=0;

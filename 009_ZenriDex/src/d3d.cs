@@ -4,6 +4,13 @@ using System.Runtime.InteropServices;
  
 // Direct3D 11 through raw COM, with the calls made by vtable slot.
 internal static class D3D {
+  public const int DRIVER_TYPE_HARDWARE=1;
+  public const uint CREATE_DEVICE_BGRA_SUPPORT=0x20;
+  public const uint SDK_VERSION=7;
+  public const uint FORMAT_B8G8R8A8_UNORM=87;
+  public const uint USAGE_STAGING=3;
+  public const uint CPU_ACCESS_READ=0x20000;
+  public const int MAP_READ=1;
   [DllImport("d3d11.dll")] public static extern int D3D11CreateDevice(IntPtr adapter,int driverType,IntPtr software,uint flags,IntPtr levels,uint numLevels,uint sdk,out IntPtr device,out int level,out IntPtr context);
   [DllImport("d3d11.dll")] public static extern int CreateDirect3D11DeviceFromDXGIDevice(IntPtr dxgiDevice,out IntPtr graphicsDevice);
   /// <summary>
@@ -27,4 +34,16 @@ internal static class D3D {
   /// Returns an HRESULT; tex is only valid when it is not negative.
   /// </summary>
   [UnmanagedFunctionPointer(CallingConvention.StdCall)] public delegate int CreateTexture2DFn(IntPtr self,ref TexDesc desc,IntPtr init,out IntPtr tex);
+}
+// D3D11_TEXTURE2D_DESC, with its DXGI_SAMPLE_DESC laid out inline.
+[StructLayout(LayoutKind.Sequential)] internal struct TexDesc {
+  public uint Width,Height,MipLevels,ArraySize,Format,SampleCount,SampleQuality,Usage,BindFlags,CpuAccessFlags,MiscFlags;
+}
+// D3D11_BOX: the region a copy takes, right, bottom and back exclusive.
+[StructLayout(LayoutKind.Sequential)] internal struct Box {
+  public uint Left,Top,Front,Right,Bottom,Back;
+}
+// D3D11_MAPPED_SUBRESOURCE: where a mapped resource's rows are and how far apart.
+[StructLayout(LayoutKind.Sequential)] internal struct Mapped {
+  public IntPtr Data; public uint RowPitch,DepthPitch;
 }
