@@ -337,7 +337,7 @@ namespace ZenriDex
                 if (w > bestW) { bestW = w; best = cols; }
             }
             int tw = Math.Max(40, (int)bestW);
-            int th = Math.Max(MaxPages, (int)(bestW / ar));
+            int th = Math.Max(40, (int)(bestW / ar));
             int cols2 = best;
             int rows2 = (slots + cols2 - 1) / cols2;
             float gridW = cols2 * tw + (cols2 - 1) * gap;

@@ -50,6 +50,8 @@ namespace ZenriDex
                 // An unparsable "mon" leaves 0, which means the monitor under the cursor.
                 if (o.ContainsKey("mon")) int.TryParse(o["mon"], out mon);
                 Rectangle area = Rectangle.Empty;
+                // Mono has no user32: there the board opens on the screen under the pointer.
+                try {
                 Native.POINT pt; Native.GetCursorPos(out pt);
                 foreach (var r in Glass.MonitorRects())
                 {
@@ -62,6 +64,7 @@ namespace ZenriDex
                     if (hit) { area = new Rectangle(r.Rc.Left, r.Rc.Top,
                         r.Rc.Right - r.Rc.Left, r.Rc.Bottom - r.Rc.Top); break; }
                 }
+                } catch (TypeLoadException) { area = Screen.FromPoint(Cursor.Position).Bounds; }
                 // A monitor number that matches nothing, or a cursor on no monitor, leaves the
                 // area empty.
                 if (area.IsEmpty) return "{\"ok\":0,\"why\":\"no monitor\"}";
