@@ -176,7 +176,7 @@ namespace CynoRel
             var l = new List<Span>();
             // A reply without an events list counts as no busy time at all.
             if (j == null || !j.ContainsKey("events")) return l;
-            foreach (var o in (List<object>)j["events"])
+            foreach (var o in (System.Collections.IEnumerable)j["events"])
             {
                 var e = o as Dictionary<string, object>;
                 // All-day events never block time.
@@ -442,7 +442,7 @@ namespace CynoRel
             var raw = Json.Parse(Engine(a, "event", "list",
                 "--from", from.ToString("yyyyMMdd", Inv), "--to", to.ToString("yyyyMMdd", Inv)));
             if (raw != null && raw.ContainsKey("events"))
-                foreach (var o in (List<object>)raw["events"])
+                foreach (var o in (System.Collections.IEnumerable)raw["events"])
                 {
                     var e = o as Dictionary<string, object>;
                     if (e != null) busyEvents.Add(Json.Str(e, "title", ""));
@@ -451,7 +451,7 @@ namespace CynoRel
             var jobs = new List<Dictionary<string, object>>();
             var listed = Json.Parse(Engine(a, "task", "list", "--smart", "today"));
             if (listed != null && listed.ContainsKey("items"))
-                foreach (var o in (List<object>)listed["items"])
+                foreach (var o in (System.Collections.IEnumerable)listed["items"])
                 {
                     var t = o as Dictionary<string, object>;
                     if (t == null) continue;
@@ -493,14 +493,14 @@ namespace CynoRel
                 est = (int)(Math.Ceiling(est / (double)step) * step);
 
                 Span pick = null;
-                for (int k = 0; k < span && pick == null; k++)
+                for (int k = 0, reach = span; k < reach && pick == null; k++)
                 {
                     var base2 = day.AddDays(k);
                     int wd = (int)base2.DayOfWeek;
                     string dn = wd.ToString(Inv), iso = wd == 0 ? "7" : dn;
-                    // A non-working day does not count toward --span, which grows by one; the
-                    // search stops once it passes 10.
-                    if (days.IndexOf(dn, StringComparison.Ordinal) < 0 && days.IndexOf(iso, StringComparison.Ordinal) < 0) { span++; if (span > 10) break; continue; }
+                    // A non-working day does not count toward --span: this task's reach grows by
+                    // one, and the search stops once it passes 10.
+                    if (days.IndexOf(dn, StringComparison.Ordinal) < 0 && days.IndexOf(iso, StringComparison.Ordinal) < 0) { reach++; if (reach > 10) break; continue; }
 
                     var dayStart = base2.AddHours(ds);
                     var dayEnd = base2.AddHours(de);
@@ -640,7 +640,7 @@ namespace CynoRel
             var people = new List<string>();
             var named = new List<string>();
             if (item.ContainsKey("attendees"))
-                foreach (var o in (List<object>)item["attendees"])
+                foreach (var o in (System.Collections.IEnumerable)item["attendees"])
                 {
                     var k = o as Dictionary<string, object>;
                     if (k == null) continue;
@@ -752,7 +752,11 @@ namespace CynoRel
             Console.OutputEncoding = new UTF8Encoding(false);
             // Exit 9 when ProGate.Pass refuses; nothing else runs.
             if (!ProGate.Pass(ProGate.DataArg(args), "CynoRel")) return 9;
+            return Serve(args);
+        }
 
+        static int Serve(string[] args)
+        {
             DataDir = ProGate.DataArg(args);
             Root = Path.Combine(DataDir, "Pim");
             var cmd = args.Length > 0 ? args[0] : "";
