@@ -78,7 +78,7 @@ interface IMFMediaType
     void CopyAllItems(IMFAttributes dest);
 }
 
-// IMFAttributes, then IMFSample's own methods up to ConvertToContiguousBuffer.
+// IMFAttributes, then IMFSample's own methods up to AddBuffer.
 [ComImport, Guid("c40a00f2-b93a-4d80-ae8c-5a1c634f58e4"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 interface IMFSample
 {
@@ -122,6 +122,7 @@ interface IMFSample
     void GetBufferCount(out uint count);
     void GetBufferByIndex(uint index, out IMFMediaBuffer buffer);
     void ConvertToContiguousBuffer(out IMFMediaBuffer buffer);
+    void AddBuffer(IMFMediaBuffer buffer);
 }
 
 [ComImport, Guid("045fa593-8799-42b8-bc8d-8968c6453507"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -130,6 +131,8 @@ interface IMFMediaBuffer
     // The lengths are DWORDs, in bytes.
     void Lock(out IntPtr buffer, out uint maxLength, out uint currentLength);
     void Unlock();
+    void GetCurrentLength(out uint length);
+    void SetCurrentLength(uint length);
 }
 
 [ComImport, Guid("70ae66f2-c809-4e4f-8915-bdcb406b7993"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
