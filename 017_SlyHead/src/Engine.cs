@@ -344,8 +344,8 @@ namespace SlyHead {
         // switch commands while they are scanning, both while both are.
         public string[] Items() {
             var l = new System.Collections.Generic.List<string>();
-            if (DwellOn) foreach (var n in Bar.Names)
-                if (n != "scroll" || Source == "camera") l.Add(n);
+            if (DwellOn) { foreach (var n in Bar.Names)
+                if (n != "scroll" || Source == "camera") l.Add(n); }
             else l.Add("centre");   // dwell off, switches on: the bar is there but dwell never reads it below
             if (Scan == 1) l.Add("scan");
             else if (Scan == 2) { l.Add("next"); l.Add("pick"); l.Add("stopscan"); }
@@ -649,8 +649,8 @@ namespace SlyHead {
             CamWidth = 0;
             var scr = Screen.PrimaryScreen.Bounds;
             Native.POINT p;
-            Native.GetCursorPos(out p);
             if (Dry || Sim) { p.X = scr.X + scr.Width / 2; p.Y = scr.Y + scr.Height / 2; }
+            else Native.GetCursorPos(out p);
             StartX = PosX = p.X; StartY = PosY = p.Y;
             int startX = p.X, startY = p.Y;
             new Thread(() => PointerLoop(startX, startY)) { IsBackground = true }.Start();
@@ -793,9 +793,10 @@ namespace SlyHead {
                 var prevCpu = Process.GetCurrentProcess().TotalProcessorTime;
                 long prevCpuT = 0;
                 Log.Line("camera: " + cam.Desc + (Sim ? " (sim)" : "") + (Dry ? " (dry)" : ""));
-                Native.GetCursorPos(out var p);
+                Native.POINT p;
                 if (Dry) { var scr = Screen.PrimaryScreen.Bounds;
                     p.X = scr.X + scr.Width / 2; p.Y = scr.Y + scr.Height / 2; }   // a dry run starts from the middle of the screen
+                else Native.GetCursorPos(out p);
                 StartX = PosX = p.X; StartY = PosY = p.Y;
                 int startX = p.X, startY = p.Y;
                 new Thread(() => PointerLoop(startX, startY)) { IsBackground = true }.Start();
@@ -806,7 +807,7 @@ namespace SlyHead {
                 double lastX = 0, lastY = 0;
                 bool have = false;
                 double smX = 0, smY = 0;        // filtered (screen pixels)
-                var fX = new OneEuro(0.5, 8.4), fY = new OneEuro(0.5, 8.4);
+                OneEuro fX = new OneEuro(0.5, 8.4), fY = new OneEuro(0.5, 8.4);
                 double cx = 0, cy = 0;          // the centre the cursor is measured from: set by calibrating
                 double calW = 140;              // the face's width there
                 bool haveRef = false;

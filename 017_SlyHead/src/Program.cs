@@ -128,10 +128,11 @@ namespace SlyHead {
 
             // With no --parent, or a value that is 0 or unparsable, nothing watches the parent. If
             // the parent is already gone, GetProcessById throws, and the catch leads straight to
-            // release and exit.
+            // release and exit. Mono's WaitForExit returns at once for a process that is not its
+            // child, so HasExited is then polled.
             if (parent > 0)
                 new Thread(() => {
-                    try { Process.GetProcessById(parent).WaitForExit(); } catch { }
+                    try { Process pp = Process.GetProcessById(parent); pp.WaitForExit(); while (!pp.HasExited) Thread.Sleep(1000); } catch { }
                     // Anything the engine still holds is released before exit, so that nothing
                     // stays held once the parent has gone.
                     try { engine.Release(); } catch { }
@@ -441,7 +442,8 @@ namespace SlyHead {
                                     // A missing or unparsable n scrolls 0 clicks, and the reply
                                     // echoes that count.
                                     if (kv.ContainsKey("n")) int.TryParse(kv["n"], out wn);
-                                    Native.Wheel(wn, kv.ContainsKey("h") && kv["h"] == "1");
+                                    // Wheel takes the wheel delta: 120 to a click.
+                                    Native.Wheel(wn * 120, kv.ContainsKey("h") && kv["h"] == "1");
                                     resp = "{\"ok\":1,\"wheel\":" + wn + "}";
                                     break;
                                 case "words":

@@ -199,8 +199,10 @@ namespace SlyHead
                 foreach (var p in pts)
                 {
                     if (sw.ElapsedMilliseconds > 400) break;      // Time limit: keep what was found so far.
-                    Rectangle rc; string nm;
-                    if (Probe(p[0], p[1], out rc, out nm))
+                    Rectangle rc; string nm; bool got;
+                    // Mono has no UI Automation: its missing assembly counts as nothing found.
+                    try { got = Probe(p[0], p[1], out rc, out nm); } catch (System.IO.FileNotFoundException) { got = false; rc = Rectangle.Empty; nm = ""; }
+                    if (got)
                     {
                         double cx = rc.X + rc.Width / 2.0, cy = rc.Y + rc.Height / 2.0;
                         double d = Math.Sqrt((cx - x) * (cx - x) + (cy - y) * (cy - y));
