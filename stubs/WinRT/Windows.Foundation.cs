@@ -1,7 +1,7 @@
 // Stand-in for the Windows.Foundation (WinRT) members the helpers call: the asynchronous operation
 // types, the typed event handler, and the memory buffer reference a SoftwareBitmap's buffer hands
-// out (read through the COM interface IMemoryBufferByteAccess). Done<T> and DoneAction are the stand-in's own: operations that have already finished, which
-// the other stand-ins hand back.
+// out (read through the COM interface IMemoryBufferByteAccess). Done<T> and DoneAction are the
+// stand-in's own: operations that have already finished, which the other stand-ins hand back.
 using System;
 
 namespace Windows.Foundation
