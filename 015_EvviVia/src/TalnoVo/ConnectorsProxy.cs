@@ -44,8 +44,9 @@ namespace EvviVia.TalnoVo
                     return 1;
                 }
             // The helper is found by its window class and title, so it is only reachable while
-            // that window exists.
-            IntPtr helper = FindWindow("AutoHotkey", "SlyPilot_IPC_Host");
+            // that window exists. Mono has no user32: there no window is found.
+            IntPtr helper;
+            try { helper = FindWindow("AutoHotkey", "SlyPilot_IPC_Host"); } catch (TypeLoadException) { helper = IntPtr.Zero; }
             if (helper == IntPtr.Zero)
             {
                 text = "{\"ok\":false,\"error\":\"not_running\",\"message\":\"SlyPilot is not running.\"}";
@@ -445,9 +446,16 @@ namespace EvviVia.TalnoVo
         public static int Run(string[] args)
         {
             string data = Arg(args, "--data");
-            string config = Arg(args, "--config");
             // Exit code 9 means no data folder was given, or the gate refused.
             if (string.IsNullOrEmpty(data) || !ProGate.Pass(data, "TalnoVo connectors")) return 9;
+            return Serve(args);
+        }
+
+        // The server itself, once the licence gate has let it start.
+        static int Serve(string[] args)
+        {
+            string data = Arg(args, "--data");
+            string config = Arg(args, "--config");
             Log.Init(data);
             stdout = Console.OpenStandardOutput();
             if (!Load(config))
@@ -494,21 +502,8 @@ namespace EvviVia.TalnoVo
             if (cmd == "list")
             {
                 string data = Arg(args, "--data");
-                string config = Arg(args, "--config");
-                string only = Arg(args, "--name");
                 if (string.IsNullOrEmpty(data) || !ProGate.Pass(data, "TalnoVo connectors")) return 9;
-                Log.Init(data);
-                if (!Load(config)) { Console.WriteLine("error: no configuration"); return 2; }
-                if (!string.IsNullOrEmpty(only))
-                    foreach (string k in conns.Keys.ToList())
-                        if (!k.Equals(only, StringComparison.OrdinalIgnoreCase)) conns.Remove(k);
-                StartAll(25000);
-                // 40 s leaves room beyond the 25 s each start is given.
-                allStarted.Wait(40000);
-                foreach (McpConn c in conns.Values)
-                    Console.WriteLine(c.Name + " ok=" + (c.Ready ? 1 : 0) + " tools=[" + string.Join(",", c.Tools.Select(t => Json.Str(t, "name", ""))) + "] error=[" + Short(c.Error, 200) + "]");
-                foreach (McpConn c in conns.Values) { try { c.Dispose(); } catch { } }
-                return 0;
+                return List(args);
             }
             if (cmd == "ics" && args.Length > 2)
             {
@@ -526,6 +521,26 @@ namespace EvviVia.TalnoVo
             }
             Console.Error.WriteLine("connectors-test list --config <file> --data <folder> [--name n] | ics <file> --from yyyy-MM-ddTHH:mm --to yyyy-MM-ddTHH:mm [--tz zone]");
             return 2;
+        }
+
+        // connectors-test list, once the licence gate has let it start.
+        static int List(string[] args)
+        {
+            string data = Arg(args, "--data");
+            string config = Arg(args, "--config");
+            string only = Arg(args, "--name");
+            Log.Init(data);
+            if (!Load(config)) { Console.WriteLine("error: no configuration"); return 2; }
+            if (!string.IsNullOrEmpty(only))
+                foreach (string k in conns.Keys.ToList())
+                    if (!k.Equals(only, StringComparison.OrdinalIgnoreCase)) conns.Remove(k);
+            StartAll(25000);
+            // 40 s leaves room beyond the 25 s each start is given.
+            allStarted.Wait(40000);
+            foreach (McpConn c in conns.Values)
+                Console.WriteLine(c.Name + " ok=" + (c.Ready ? 1 : 0) + " tools=[" + string.Join(",", c.Tools.Select(t => Json.Str(t, "name", ""))) + "] error=[" + Short(c.Error, 200) + "]");
+            foreach (McpConn c in conns.Values) { try { c.Dispose(); } catch { } }
+            return 0;
         }
     }
 }

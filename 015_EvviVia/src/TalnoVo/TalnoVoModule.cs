@@ -986,12 +986,16 @@ namespace EvviVia.TalnoVo
                         if (Json.Str(r, "errorMessage", "") != "") Log.Line("talnovo: compaction failed: " + Short(Json.Str(r, "errorMessage", "")));
                         break;
                     case "agent_settled":
+                    case "agent_end":
                         if (busy)
                         {
+                            // Pi's agent_end carries an abort as its last message's stopReason.
+                            var endMsgs = r.ContainsKey("messages") ? r["messages"] as System.Collections.IList : null;
+                            bool aborted = Json.Bool(r, "aborted", false) || (endMsgs != null && endMsgs.Count > 0 && Json.Str(endMsgs[endMsgs.Count - 1] as Dictionary<string, object>, "stopReason", "") == "aborted");
                             // ok only when the task was not aborted and no model error was seen.
                             // An abort reports its chosen reason, or "stopped" when none was set.
-                            FinishLocked(!Json.Bool(r, "aborted", false) && lastError == "",
-                                Json.Bool(r, "aborted", false) ? (stopWhy != "" ? stopWhy : "stopped")
+                            FinishLocked(!aborted && lastError == "",
+                                aborted ? (stopWhy != "" ? stopWhy : "stopped")
                                 : (lastError != "" ? "model_error" : ""));
                         }
                         break;
@@ -1000,8 +1004,8 @@ namespace EvviVia.TalnoVo
         }
 
         /// <summary>
-        /// Called with gate held. The busy check makes it run once per task, whichever of
-        /// agent_settled, the tick, the engine's exit or quit gets there first. Only stopped,
+        /// Called with gate held. The busy check makes it run once per task, whichever of agent_end
+        /// (or agent_settled), the tick, the engine's exit or quit gets there first. Only stopped,
         /// too_many_steps and too_long are reported as aborted; model_busy and refused are reported
         /// as failures.
         /// </summary>
