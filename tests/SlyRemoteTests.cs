@@ -69,6 +69,8 @@ public class SlyRemoteTests : IDisposable
         Dictionary<string, object> w; byte[] token;
         var ws = Phone("new", Pairing.NewSecret("full"), out w, out token);
         dev = (string)w["dev"];
+        // The server counts the session just after its welcome.
+        for (int i = 0; i < 200 && server.Connected == 0; i++) Thread.Sleep(10);
         return ws;
     }
 
