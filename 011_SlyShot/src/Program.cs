@@ -149,6 +149,7 @@ namespace SlyShot
         {
             if (args[0] == "trim" || args[0] == "gif")
             {
+                if (args.Length < 3) return 2;
                 if (args.Length >= 3)
                 {
                     long from = long.Parse(Arg(args, "--from", "0"));

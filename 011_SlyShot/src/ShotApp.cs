@@ -176,7 +176,9 @@ internal sealed class ShotApp : ApplicationContext {
         };
         opt.OutPath = SlyShot.Rec.RecSession.NewPath(Json.Str(cmd, "folder"));
         this.rec = new SlyShot.Rec.RecSession(this, opt);
-        rec.Show(D.Bool(cmd, "auto"), (int)D.Num(cmd, "countdown", 3));
+        // A Show that throws takes its session away again, so the slot does not stay taken.
+        try { rec.Show(D.Bool(cmd, "auto"), (int)D.Num(cmd, "countdown", 3)); }
+        catch { if (rec != null) rec.Cancel(); throw; }
     }
 
     private void Tick() {

@@ -14,6 +14,22 @@ namespace SlyShot.Rec
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     struct D2Rect { public float L, T, R, B; public D2Rect(float l, float t, float r, float b) { L = l; T = t; R = r; B = b; } }
+    /// <summary>
+    /// D2D1_RENDER_TARGET_PROPERTIES with its pixel format written out: Format is a DXGI format,
+    /// Alpha a D2D1_ALPHA_MODE (1 premultiplied, 3 ignore). Zero dpi means the default.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    struct D2RtProps { public int Type; public uint Format; public int Alpha; public float DpiX, DpiY; public int Usage, MinLevel; }
+    /// <summary>
+    /// D2D1_BITMAP_PROPERTIES: the pixel format and dpi of a bitmap.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    struct D2BmpProps { public uint Format; public int Alpha; public float DpiX, DpiY; }
+    /// <summary>
+    /// A centre and two radii, as D2D1_ELLIPSE.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    struct D2Ellipse { public float X, Y, RX, RY; public D2Ellipse(float x, float y, float rx, float ry) { X = x; Y = y; RX = rx; RY = ry; } }
 
     /// <summary>
     /// Just enough Direct2D to draw onto a captured D3D11 texture through a

@@ -4,6 +4,23 @@ using System.Runtime.InteropServices;
 namespace SlyShot.Rec
 {
     /// <summary>
+    /// D3D11_BOX: the part of a texture a copy takes, edges in texels. A 2D texture has Front 0
+    /// and Back 1.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    struct Box { public uint Left, Top, Front, Right, Bottom, Back; }
+    /// <summary>
+    /// D3D11_TEXTURE2D_DESC, the sample count and quality written out in place of its
+    /// DXGI_SAMPLE_DESC.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    struct TexDesc
+    {
+        public uint Width, Height, MipLevels, ArraySize, Format, SampleCount, SampleQuality;
+        public uint Usage, BindFlags, CpuAccessFlags, MiscFlags;
+    }
+
+    /// <summary>
     /// Minimal Direct3D 11 interop: COM vtable slots are called through typed
     /// delegates, and COM pointers are released by hand.
     /// </summary>

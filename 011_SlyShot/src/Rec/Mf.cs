@@ -48,6 +48,9 @@ namespace SlyShot.Rec
         public const uint FIRST_VIDEO_STREAM = 0xFFFFFFFC;  // MF_SOURCE_READER_FIRST_VIDEO_STREAM
         public const uint FIRST_AUDIO_STREAM = 0xFFFFFFFD;
         public const uint MEDIASOURCE = 0xFFFFFFFF;
+        public const uint MF_SOURCE_READER_FIRST_VIDEO_STREAM = FIRST_VIDEO_STREAM;
+        public const uint MF_SOURCE_READER_ALL_STREAMS = 0xFFFFFFFE;
+        public const uint MF_SOURCE_READERF_ENDOFSTREAM = 2;   // a flag ReadSample returns
 
         /// <summary>
         /// PreserveSig=false turns a failing HRESULT into an exception. These methods therefore
