@@ -125,10 +125,13 @@ namespace SlyShot
             L.TitleBar(Handle);
             // Systems without GetDpiForWindow throw when it is called, so the form's DeviceDpi is
             // used instead. Anything under 96 is raised to 96, so S and U never shrink sizes.
-            try { dpi = (int)GetDpiForWindow(Handle); } catch { dpi = DeviceDpi; }
+            // Mono has no DeviceDpi, so reading it stays in a method of its own; there 96 stands.
+            try { dpi = (int)GetDpiForWindow(Handle); } catch { try { dpi = DeviceDpiOf(this); } catch (MissingMethodException) { } }
             if (dpi < 96) dpi = 96;
             LayoutAll();
         }
+
+        static int DeviceDpiOf(Control c) { return c.DeviceDpi; }
 
         void LayoutAll()
         {

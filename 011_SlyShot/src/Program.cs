@@ -16,6 +16,13 @@ namespace SlyShot
             string dataDir = EvviVia.ProGate.DataArg(args);
             if (!string.IsNullOrEmpty(dataDir)) EvviVia.Log.Init(dataDir);
             if (!EvviVia.ProGate.Pass(dataDir, "SlyShot")) return 9;
+            return Serve(args);
+        }
+
+        /// <summary>Every mode, once the gate has let the program start.</summary>
+        private static int Serve(string[] args)
+        {
+            string dataDir = EvviVia.ProGate.DataArg(args);
             // Exercising the save path without showing a window, for a test.
             if (args.Length >= 3 && (args[0] == "render" || args[0] == "roundtrip"))
             {
@@ -68,7 +75,7 @@ namespace SlyShot
             if (args.Length >= 2 && (args[0] == "record-test" || args[0] == "probe" || args[0] == "trim" || args[0] == "gif"))
                 return RecCli(args);
 
-            // The guide bridges, the same shape: `guide-export <guide.sgd> <out>`
+            // The guide bridges, the same shape: `guide-export <guide.json> <out>`
             // writes the page, and a sibling .txt says `ok <path>` or `error <why>`.
             if (args.Length >= 3 && (args[0] == "guide-export" || args[0] == "guide-render"))
             {

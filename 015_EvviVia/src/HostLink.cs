@@ -59,7 +59,8 @@ internal class HostLink : NativeWindow
         CreateParams cp = new CreateParams();
         cp.Caption = caption;
         cp.Parent = new IntPtr(-3);     // HWND_MESSAGE: hidden window, stays out of alt-tab
-        CreateHandle(cp);
+        // Mono's X11 windows take no message-only parent: there it is a hidden top-level window.
+        try { CreateHandle(cp); } catch (NullReferenceException) { cp.Parent = IntPtr.Zero; CreateHandle(cp); }
         // A background thread, so a link that is never stopped does not keep the process alive.
         new Thread(SendLoop) { IsBackground = true }.Start();
     }
