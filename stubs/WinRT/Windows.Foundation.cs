@@ -1,10 +1,18 @@
-// Stand-in for Windows.Foundation's asynchronous operation types (WinRT), the members the helpers
-// call. Done<T> and DoneAction are the stand-in's own: operations that have already finished, which
-// the other stand-ins hand back.
+// Stand-in for the Windows.Foundation (WinRT) members the helpers call: the asynchronous operation
+// types, the typed event handler, and the memory buffer reference a SoftwareBitmap's buffer hands
+// out (read through the COM interface IMemoryBufferByteAccess). Done<T> and DoneAction are the
+// stand-in's own: operations that have already finished, which the other stand-ins hand back.
 using System;
 
 namespace Windows.Foundation
 {
+    public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
+
+    public interface IMemoryBufferReference : IDisposable
+    {
+        uint Capacity { get; }
+    }
+
     public enum AsyncStatus { Started = 0, Completed = 1, Canceled = 2, Error = 3 }
 
     public interface IAsyncInfo
