@@ -1,6 +1,7 @@
 // Stand-in for the Windows.Foundation (WinRT) members the helpers call: the asynchronous operation
-// types, the typed event handler, and the memory buffer reference a SoftwareBitmap's buffer hands
-// out (read through the COM interface IMemoryBufferByteAccess). Done<T> and DoneAction are the
+// types, the typed event handler, the memory buffer reference a SoftwareBitmap's buffer hands
+// out (read through the COM interface IMemoryBufferByteAccess), and the Rect a recognised word's
+// box is given in. Done<T> and DoneAction are the
 // stand-in's own: operations that have already finished, which the other stand-ins hand back.
 using System;
 
@@ -11,6 +12,15 @@ namespace Windows.Foundation
     public interface IMemoryBufferReference : IDisposable
     {
         uint Capacity { get; }
+    }
+
+    public struct Rect
+    {
+        public Rect(double x, double y, double width, double height) { X = x; Y = y; Width = width; Height = height; }
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Width { get; set; }
+        public double Height { get; set; }
     }
 
     public enum AsyncStatus { Started = 0, Completed = 1, Canceled = 2, Error = 3 }

@@ -1,11 +1,20 @@
 // Stand-in for Windows.Storage.Streams (WinRT): the stream types through which a media session hands
 // over its cover picture, and the DataReader that reads them. No stand-in hands out a stream, so a
-// reader here has no bytes to load.
+// reader here has no bytes to load. An IBuffer made from a byte array holds those bytes.
 using System;
 using Windows.Foundation;
 
 namespace Windows.Storage.Streams
 {
+    public interface IBuffer { }
+
+    // The buffer CryptographicBuffer.CreateFromByteArray makes.
+    internal sealed class ByteBuffer : IBuffer
+    {
+        internal readonly byte[] Bytes;
+        internal ByteBuffer(byte[] bytes) { Bytes = bytes; }
+    }
+
     public interface IInputStream { }
 
     public interface IRandomAccessStream : IInputStream
