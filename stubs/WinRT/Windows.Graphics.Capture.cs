@@ -1,6 +1,6 @@
 // Stand-in for Windows.Graphics.Capture (WinRT), the members the helpers call. It answers as a PC
 // without screen capture: IsSupported is false and no frame pool can be made, so a capture never
-// starts and the callers take their GDI path.
+// starts: the callers take their GDI path or report that capture is unsupported.
 using System;
 using Windows.Graphics.DirectX;
 using Windows.Graphics.DirectX.Direct3D11;
@@ -24,6 +24,7 @@ namespace Windows.Graphics.Capture
     public sealed class Direct3D11CaptureFrame : IDisposable
     {
         public IDirect3DSurface Surface { get; private set; }
+        public SizeInt32 ContentSize { get; private set; }
         public void Dispose() { }
     }
 
