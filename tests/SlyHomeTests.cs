@@ -25,12 +25,13 @@ public class SlyHomeTests
             Next("ready");
         }
         public void Send(string line) { P.StandardInput.WriteLine(line); P.StandardInput.Flush(); }
-        // The next event named e (others before it are passed over), whose fields hold what is given.
+        // The next event named e (any event for null; others before it are passed over), whose
+        // fields hold what is given.
         public Dictionary<string, object> Next(string e, string key = null, object value = null)
         {
             Dictionary<string, object> ev;
             while (events.TryTake(out ev, 20000))
-                if ((string)ev["e"] == e && (key == null || Equals(ev[key], value))) return ev;
+                if ((e == null || (string)ev["e"] == e) && (key == null || Equals(ev[key], value))) return ev;
             throw new TimeoutException("no " + e + " event");
         }
         public void Dispose() { try { P.Kill(); } catch { } }
@@ -75,7 +76,8 @@ public class SlyHomeTests
             h.Send("{\"c\":\"stop\"}");
             h.Next("engine", "run", "stopped");
             h.Send("{\"c\":\"status\"}");
-            // The status that follows the stop is the first engine event after it: one "stopped" only.
+            // One "stopped" only: the status's first event (net) is the next one after it.
+            Assert.Equal("net", h.Next(null)["e"]);
             Assert.Equal("stopped", h.Next("engine")["run"]);
             Assert.Equal("Home Link is not running", Send(h, "{\"c\":\"state\",\"ep\":2,\"on\":true}"));
             h.Send("{\"c\":\"quit\"}");
