@@ -13,11 +13,12 @@ sealed class PipeHelper : IDisposable
     readonly StreamReader reader;
     readonly StreamWriter writer;
 
+    public readonly string Name = "slytest-" + Guid.NewGuid().ToString("N");
+
     public PipeHelper(string exe, string args)
     {
-        string name = "slytest-" + Guid.NewGuid().ToString("N");
-        p = Run.Start(exe, "serve --pipe " + name + " " + args);
-        pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut);
+        p = Run.Start(exe, "serve --pipe " + Name + " " + args);
+        pipe = new NamedPipeClientStream(".", Name, PipeDirection.InOut);
         pipe.Connect(15000);
         reader = new StreamReader(pipe, new UTF8Encoding(false));
         writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
@@ -26,7 +27,9 @@ sealed class PipeHelper : IDisposable
     public string Ask(string line)
     {
         writer.WriteLine(line);
-        return reader.ReadLine();
+        var answer = reader.ReadLineAsync();
+        Xunit.Assert.True(answer.Wait(10000), "no answer to " + line);
+        return answer.Result;
     }
 
     // Ends this connection; the helper waits for the next.

@@ -12,30 +12,14 @@ using Xunit;
 // pipe as SlyPilot drives it.
 public sealed class SlyHeadServer : IDisposable
 {
-    public readonly string Pipe = "slyhead-" + Guid.NewGuid().ToString("N");
-    readonly Process p;
-    readonly NamedPipeClientStream c;
-    readonly StreamReader r;
-    readonly StreamWriter w;
+    readonly PipeHelper pipe;
+    public string Pipe { get { return pipe.Name; } }
 
     public SlyHeadServer() : this("--sim --dry") { }
 
-    internal SlyHeadServer(string options)
-    {
-        p = Run.Start("SlyHead.exe", "serve --pipe " + Pipe + " " + options);
-        c = new NamedPipeClientStream(".", Pipe, PipeDirection.InOut);
-        c.Connect(20000);
-        r = new StreamReader(c, new UTF8Encoding(false));
-        w = new StreamWriter(c, new UTF8Encoding(false)) { AutoFlush = true };
-    }
+    internal SlyHeadServer(string options) { pipe = new PipeHelper("SlyHead.exe", options); }
 
-    public string Ask(string request)
-    {
-        w.WriteLine(request);
-        var line = r.ReadLineAsync();
-        Assert.True(line.Wait(10000), "no answer to " + request);
-        return line.Result;
-    }
+    public string Ask(string request) { return pipe.Ask(request); }
 
     public Dictionary<string, object> State()
     {
@@ -54,8 +38,8 @@ public sealed class SlyHeadServer : IDisposable
     public void Dispose()
     {
         try { Ask("quit"); } catch { }
-        if (!p.WaitForExit(5000)) try { p.Kill(); } catch { }
-        c.Dispose();
+        pipe.Exited(5000);
+        pipe.Dispose();
     }
 }
 
