@@ -45,6 +45,14 @@ static class Run
         }
     }
 
+    // A process that stands in for a helper's parent (SlyPilot) until the test kills it.
+    public static Process Parent()
+    {
+        return Process.Start(new ProcessStartInfo("sleep", "120") { UseShellExecute = false });
+    }
+
+    public static void End(Process parent) { parent.Kill(); parent.WaitForExit(); }
+
     public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);

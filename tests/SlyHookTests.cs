@@ -81,11 +81,11 @@ public class SlyHookTests
     public void ServeEndsWithItsParent()
     {
         // A sleeping process stands in for SlyPilot.
-        var sleeper = Process.Start(new ProcessStartInfo("sleep", "3") { UseShellExecute = false });
+        var sleeper = Run.Parent();
         using (var s = new Server(" --parent " + sleeper.Id))
         {
             Assert.False(s.Exited(500));
-            sleeper.WaitForExit();
+            Run.End(sleeper);
             Assert.True(s.Exited(5000));
         }
     }

@@ -43,13 +43,13 @@ public class SlyMediaTests
     [Fact]
     public void ServeEndsWithItsParent()
     {
-        var sleeper = Process.Start(new ProcessStartInfo("sleep", "2") { UseShellExecute = false });
+        var sleeper = Run.Parent();
         using (var s = new PipeHelper("SlyMedia.exe", "--sim --parent " + sleeper.Id))
         {
             Assert.Contains("\"has\":true", s.Ask("state"));
             s.HangUp();
             Assert.False(s.Exited(500));
-            sleeper.WaitForExit();
+            Run.End(sleeper);
             Assert.True(s.Exited(5000));
         }
     }

@@ -114,11 +114,12 @@ public class SlyTtsTests
     [Fact]
     public void EndsWithItsOwnerOrWhenIdle()
     {
-        var owner = Process.Start(new ProcessStartInfo("sleep", "2") { UseShellExecute = false });
+        var owner = Run.Parent();
         using (var h = new Helper(Fake, owner.Id.ToString()))
         {
             h.Until("ready=1");
             Assert.False(h.P.WaitForExit(300));
+            Run.End(owner);
             Assert.True(h.P.WaitForExit(8000));
         }
         using (var h = new Helper(Fake + "idle_sec=1\n"))

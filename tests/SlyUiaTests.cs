@@ -28,14 +28,14 @@ public class SlyUiaTests
     [Fact]
     public void ServeAnswersEachRequestLineWithOneLineAndEndsWithItsParent()
     {
-        var sleeper = Process.Start(new ProcessStartInfo("sleep", "3") { UseShellExecute = false });
+        var sleeper = Run.Parent();
         using (var s = new PipeHelper("SlyUia.exe", "--parent " + sleeper.Id))
         {
             Assert.Equal(NoUia + "\"}", s.Ask("files.thumb\tpath=/nowhere\tpng=x.png\ttimeout=2000"));
             Assert.Equal(NoUia + "\"}", s.Ask("window.text\thwnd=1"));
             s.HangUp();
             Assert.False(s.Exited(500));
-            sleeper.WaitForExit();
+            Run.End(sleeper);
             Assert.True(s.Exited(5000));
         }
     }

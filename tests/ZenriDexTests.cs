@@ -81,11 +81,11 @@ public class ZenriDexTests
     public void ServeEndsWithItsParent()
     {
         // A sleeping process stands in for SlyPilot.
-        var sleeper = Process.Start(new ProcessStartInfo("sleep", "2") { UseShellExecute = false });
+        var sleeper = Run.Parent();
         using (var z = new ZenriServer(" --parent " + sleeper.Id))
         {
             Assert.Equal("{\"ok\":1,\"name\":\"ZenriDex\",\"v\":\"0.1\"}", z.Send("hello"));
-            sleeper.WaitForExit();
+            Run.End(sleeper);
             Assert.True(z.P.WaitForExit(5000));
         }
     }
