@@ -42,7 +42,8 @@ public class SlyHomeTests
     static string QrOf(string png)
     {
         using (var bmp = new Bitmap(png))
-            return new ZXing.BarcodeReader().Decode(bmp).Text;
+            // The picture holds the code alone: read it as a pure barcode, without searching for it.
+            return new ZXing.BarcodeReader { Options = { PureBarcode = true } }.Decode(bmp).Text;
     }
 
     [Fact]
