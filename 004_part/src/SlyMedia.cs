@@ -16,7 +16,9 @@ using System.Threading;
 
 internal static class SlyMedia {
     static int Main(string[] args) {
-        if (args.Length >= 1 && args[0] == "serve") { return Serve(args); }
+        // Environment.Exit: Mono's runtime can hang on its way out of Main while the pipe's
+        // connection wait is still pending.
+        if (args.Length >= 1 && args[0] == "serve") { Environment.Exit(Serve(args)); }
         if (args.Length >= 1 && args[0] == "test") { return SelfTest(args); }
         Console.WriteLine("SlyMedia.exe serve --pipe <name> [--parent <pid>] [--dir <folder>] [--sim] | test");
         return 2;

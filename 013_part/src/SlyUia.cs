@@ -349,7 +349,9 @@ internal static class SlyUia
     static int Main(string[] a)
     {
         try { SetProcessDPIAware(); } catch (Exception) { }
-        if (a.Length >= 1 && a[0] == "serve") return Serve(a);
+        // Environment.Exit: Mono's runtime can hang on its way out of Main while the pipe's
+        // connection wait is still pending.
+        if (a.Length >= 1 && a[0] == "serve") Environment.Exit(Serve(a));
         if (a.Length < 1) return Finish(false, "error", "no request");
         outFile = Arg(a, "--out", "");
         int timeout = 5000;
