@@ -27,7 +27,7 @@ static class Program {
     static int loads = 0;
     static HashSet<string> handled = new HashSet<string>();
     static volatile int idleLimit = 0;
-    static volatile bool paused = false;
+    static volatile bool paused = false, ownerGone = false;
     static Job curJob = null;
     static volatile string chunkLines = "";
     static volatile int playIdx = 0, totalChunks = 0, failedSeq = 0;
@@ -675,7 +675,9 @@ static class Program {
                 // Mono's WaitForExit returns at once for a process that is not its child, so
                 // HasExited is then polled.
                 try { Process p = Process.GetProcessById(parent); p.WaitForExit(); while (!p.HasExited) Thread.Sleep(500); } catch { }
-                System.Environment.Exit(0);
+                // The main loop ends the process: Mono's shutdown can stall for 40 s when
+                // Environment.Exit comes from this thread.
+                ownerGone = true;
             });
             watch.IsBackground = true;
             watch.Start();
@@ -712,6 +714,7 @@ static class Program {
         idleLimit = CI("idle_sec", 0);
         while (true) {
             reqEvent.WaitOne(500);
+            if (ownerGone) Environment.Exit(0);
             try {
                 string[] files = Directory.GetFiles(work, "req_*.txt");
                 // Requests are handled in ordinal name order.
