@@ -206,7 +206,7 @@ public class SlyRemoteTests : IDisposable
     public void TheExeServesThePageOverHttps()
     {
         int port = Run.FreePort();
-        var p = Run.Start("SlyRemote.exe", "--data \"" + Run.TempDir() + "\" --port " + port + " --self");
+        var p = Run.Start("Tests.exe", "SlyRemote.exe Program Serve --data \"" + Run.TempDir() + "\" --port " + port + " --self");
         try
         {
             string page = null;
@@ -220,6 +220,14 @@ public class SlyRemoteTests : IDisposable
             Assert.StartsWith("HTTP/1.1 404", Get(port, "/nothing.js"));
         }
         finally { p.Kill(); }
+    }
+
+    [Fact]
+    public void ANormalStartIsRefusedByTheLicenceGate()
+    {
+        string dir = Run.TempDir(), o;
+        Assert.Equal(9, Run.Exe("SlyRemote.exe", "--data \"" + dir + "\" --port " + Run.FreePort() + " --self", out o));
+        Assert.Contains("gate: SlyRemote not started", File.ReadAllText(Path.Combine(dir, "logs", "pro.log")));
     }
 
     [Fact]

@@ -15,6 +15,14 @@ static class Program
 	[STAThread]
 	static int Main(string[] args)
 	{
+		// The phone remote is a paid feature: a refused licence exits with 9 and nothing else runs.
+		if (!EvviVia.ProGate.Pass(EvviVia.ProGate.DataArg(args), "SlyRemote")) return 9;
+		return Serve(args);
+	}
+
+	/// <summary>The remote, once the gate has let the program start.</summary>
+	static int Serve(string[] args)
+	{
 		var server = new Server { Port = 38410 };
 		long host = 0;
 		for (int i = 0; i < args.Length; i++)
