@@ -112,6 +112,21 @@ public class SlyTtsTests
     }
 
     [Fact]
+    public void ARequestWithNoModelSpeaksWithThePreloadedOne()
+    {
+        using (var h = new Helper("fake=1\nsilent=1\nfake_load_ms=20\nfake_synth_ms=20\n"))
+        {
+            h.Until("ready=1");
+            h.Req("cmd=preload;eng=kokoro;mkey=k2");
+            h.Until("region=k2");
+            h.Req("cmd=speak;seq=5", "Hello again.");
+            var s = h.Until("done=5", "speaking=0");
+            Assert.Equal("", s["err"]);
+            Assert.Equal("k2", s["region"]);
+        }
+    }
+
+    [Fact]
     public void EndsWithItsOwnerOrWhenIdle()
     {
         var owner = Run.Parent();

@@ -21,7 +21,7 @@ static class Program {
     static int playOk = 0, playFail = 0, playErr = 0;
     static long loadMs = 0, lastGenMs = 0, firstMs = 0;
     static string err = "", loadedKey = "", work, stateFile, tag;
-    static Spec initialSpec = null;
+    static Spec initialSpec = null, loadedSpec = null;
     static Dictionary<string, IntPtr> models = new Dictionary<string, IntPtr>();
     static List<string> modelOrder = new List<string>();
     static int loads = 0;
@@ -126,7 +126,7 @@ static class Program {
     /// </summary>
     static bool TryHave(Spec s, out IntPtr have) {
         lock (ttsLock) {
-            if (models.TryGetValue(s.Key, out have)) { modelOrder.Remove(s.Key); modelOrder.Add(s.Key); loadedKey = s.Key; return true; }
+            if (models.TryGetValue(s.Key, out have)) { modelOrder.Remove(s.Key); modelOrder.Add(s.Key); loadedKey = s.Key; loadedSpec = s; return true; }
         }
         return false;
     }
@@ -194,7 +194,7 @@ static class Program {
                     throw new Exception("create failed");
                 }
             }
-            lock (ttsLock) { models[s.Key] = h; modelOrder.Add(s.Key); loadedKey = s.Key; }
+            lock (ttsLock) { models[s.Key] = h; modelOrder.Add(s.Key); loadedKey = s.Key; loadedSpec = s; }
             loads++;
             loadMs = sw.ElapsedMilliseconds;
             lock (stLock) { ready = true; err = ""; }
@@ -637,7 +637,7 @@ static class Program {
                 break;
         }
     }
-    static Spec loadedSpecOrNull() { return null; }
+    static Spec loadedSpecOrNull() { lock (ttsLock) return loadedSpec; }
 
     static string Get(Dictionary<string, string> h, string k, string d) { string v; return h.TryGetValue(k, out v) ? v : d; }
 
