@@ -201,7 +201,11 @@ public class SlyShotTests
     {
         string data = Run.TempDir();
         string pic = Picture(Run.TempDir(), "shot.png", 200, 100, red: new[] { new Rectangle(20, 20, 40, 40) });
-        var store = new EditStore(data);
+        // Saved with a relative --data, opened from another working folder.
+        string cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = Path.GetDirectoryName(data);
+        var store = new EditStore(Path.GetFileName(data));
+        Environment.CurrentDirectory = cwd;
         Bitmap original;
         bool reopened;
         ShotDoc doc = store.Open(pic, out original, out reopened);
@@ -210,7 +214,7 @@ public class SlyShotTests
         Assert.Equal(new Size(200, 100), store.Save(doc, original, pic, keep, 90));
         original.Dispose();
 
-        doc = store.Open(pic, out original, out reopened);
+        doc = new EditStore(data).Open(pic, out original, out reopened);
         using (original)
         {
             Assert.Equal(editable, reopened);

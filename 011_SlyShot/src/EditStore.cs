@@ -20,7 +20,7 @@ namespace SlyShot
 
         public EditStore(string data)
         {
-            dir = Path.Combine(string.IsNullOrEmpty(data) ? Path.Combine(Path.GetTempPath(), "SlyPilot") : data, "Shots", "Edits");
+            dir = Path.GetFullPath(Path.Combine(string.IsNullOrEmpty(data) ? Path.Combine(Path.GetTempPath(), "SlyPilot") : data, "Shots", "Edits"));
         }
 
         /// <summary>

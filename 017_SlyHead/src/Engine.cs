@@ -794,8 +794,12 @@ namespace SlyHead {
                 long prevCpuT = 0;
                 Log.Line("camera: " + cam.Desc + (Sim ? " (sim)" : "") + (Dry ? " (dry)" : ""));
                 Native.POINT p;
-                if (Dry) { var scr = Screen.PrimaryScreen.Bounds;
-                    p.X = scr.X + scr.Width / 2; p.Y = scr.Y + scr.Height / 2; }   // a dry run starts from the middle of the screen
+                if (Dry)
+                {
+                    // A dry run starts from the middle of the screen.
+                    var scr = Screen.PrimaryScreen.Bounds;
+                    p.X = scr.X + scr.Width / 2; p.Y = scr.Y + scr.Height / 2;
+                }
                 else Native.GetCursorPos(out p);
                 StartX = PosX = p.X; StartY = PosY = p.Y;
                 int startX = p.X, startY = p.Y;

@@ -92,6 +92,8 @@ namespace Windows.Media.Ocr
                 UseShellExecute = false, RedirectStandardInput = true,
                 RedirectStandardOutput = true, RedirectStandardError = true,
             };
+            // One OpenMP thread: with one a core, a picture took a minute on a busy machine.
+            psi.EnvironmentVariables["OMP_THREAD_LIMIT"] = "1";
             using (Process p = Process.Start(psi))
             {
                 var err = p.StandardError.ReadToEndAsync();
