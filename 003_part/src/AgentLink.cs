@@ -167,6 +167,7 @@ internal static class AgentLink
                 return new IntPtr(-1);
             }
         }
+        QueueDir = "";
         return IntPtr.Zero;
     }
 
