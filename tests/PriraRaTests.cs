@@ -61,6 +61,18 @@ public class PriraRaTests
     }
 
     [Fact]
+    public void ExpandReadsAnEndInItsOwnZoneAndKeepsAnOverrideWithABadRecurrenceId()
+    {
+        // 10:00 in New York to 16:00 in London is one hour, 15:00 to 16:00 UTC.
+        string f = Ics("zones.ics",
+            "BEGIN:VEVENT\r\nUID:z\r\nDTSTART;TZID=America/New_York:20261118T100000\r\nDTEND;TZID=Europe/London:20261118T160000\r\nSUMMARY:Call\r\nEND:VEVENT\r\n" +
+            "BEGIN:VEVENT\r\nUID:r\r\nRECURRENCE-ID:2026111\r\nDTSTART:20261118T120000Z\r\nDTEND:20261118T123000Z\r\nSUMMARY:Moved\r\nEND:VEVENT\r\n");
+        string o;
+        Assert.Equal(0, Run.Exe("PriraRa.exe", "expand --file \"" + f + "\" --from 20261118 --to 20261119 --zone utc", out o, Env));
+        Assert.Equal("r|20261118T1200|20261118T1230|0|Moved\nz|20261118T1500|20261118T1600|0|Call\n", o);
+    }
+
+    [Fact]
     public void EventSetFollowingSplitsTheSeries()
     {
         string id = Field(Pim("event add --literal 1 --text Standup --start 20261116T0930 --end 20261116T0945 --rrule FREQ=DAILY;COUNT=5"), "id");

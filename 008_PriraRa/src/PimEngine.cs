@@ -56,7 +56,7 @@ namespace PriraRa
                 {
                     // Walls in the same clock are compared directly. An end before the start
                     // collapses to zero length.
-                    if (end.Kind == start.Kind || start.Kind == TKind.Floating || end.Kind == TKind.Floating)
+                    if ((end.Kind == start.Kind && (end.Kind != TKind.Zoned || end.Tz == start.Tz)) || start.Kind == TKind.Floating || end.Kind == TKind.Floating)
                     {
                         return end.Wall < start.Wall ? start.Wall : end.Wall;
                     }
@@ -259,7 +259,7 @@ namespace PriraRa
             IcsProp rid = e.Get("RECURRENCE-ID");
             // Uses the RECURRENCE-ID wall time as written, without moving it into the master's
             // clock.
-            if (rid != null) { oc.Rid = PimTime.Fmt(PimTime.Parse(rid).Wall, oc.AllDay); }
+            if (rid != null) { PimWhen rw = PimTime.Parse(rid); if (rw != null) { oc.Rid = PimTime.Fmt(rw.Wall, oc.AllDay); } }
             oc.Start = PimTime.ToTarget(s, target);
             oc.End = PimTime.ToTarget(s.Copy(endw), target);
             if (Touches(oc, from, to)) { res.Add(oc); }
