@@ -529,6 +529,11 @@ namespace PriraRa
                             var pp = PimTime.Parse(a);
                             if (pp != null && pp.Wall >= ridMaster) later.Items.Add(a);
                         }
+                        foreach (var a in later.All("RDATE"))
+                        {
+                            var pp = PimTime.Parse(a);
+                            if (pp != null && pp.Wall < ridMaster) later.Items.Remove(a);
+                        }
                         // Overrides on or after the fork belong to the later
                         // set (they were edits of specific occurrences).
                         var carry = new List<IcsComp>();
@@ -540,8 +545,13 @@ namespace PriraRa
                             var ri = hc.Get("RECURRENCE-ID");
                             if (ri != null) { var rp2 = PimTime.Parse(ri); if (rp2 != null && rp2.Wall >= ridMaster) carry.Add(hc); }
                         }
-                        master.Set("RRULE", RuleCut(r, ridMaster, start0, allDay));
+                        if (master.Get("RRULE") != null) master.Set("RRULE", RuleCut(r, ridMaster, start0, allDay));
                         foreach (var a in master.All("EXDATE"))
+                        {
+                            var pp = PimTime.Parse(a);
+                            if (pp != null && pp.Wall >= ridMaster) master.Items.Remove(a);
+                        }
+                        foreach (var a in master.All("RDATE"))
                         {
                             var pp = PimTime.Parse(a);
                             if (pp != null && pp.Wall >= ridMaster) master.Items.Remove(a);
@@ -623,8 +633,13 @@ namespace PriraRa
                 // file goes.
                 if (Math.Abs((ridMaster - start0.Wall).TotalMinutes) < 1)
                 { PimStore.Put(path, null); PimStore.Refresh(); return; }
-                master.Set("RRULE", RuleCut(master.Text("RRULE"), ridMaster, start0, allDay));
+                if (master.Get("RRULE") != null) master.Set("RRULE", RuleCut(master.Text("RRULE"), ridMaster, start0, allDay));
                 foreach (var a in master.All("EXDATE"))
+                {
+                    var p = PimTime.Parse(a);
+                    if (p != null && p.Wall >= ridMaster) master.Items.Remove(a);
+                }
+                foreach (var a in master.All("RDATE"))
                 {
                     var p = PimTime.Parse(a);
                     if (p != null && p.Wall >= ridMaster) master.Items.Remove(a);
