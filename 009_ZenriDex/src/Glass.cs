@@ -86,6 +86,7 @@ internal sealed class Glass
     private const int FeedCap = 3840 * 2160 * 4;
     private IntPtr feedMap;
     private IntPtr feedView;
+    private readonly object feedGate = new object();
 
     // when WGC capture is tried again after it failed (Environment.TickCount)
     private int wgcRetry;
@@ -1340,10 +1341,10 @@ internal sealed class Glass
     }
     public void FeedOff()
     {
-        IntPtr v = feedView, m = feedMap;
-        // The fields are cleared first so the render thread stops starting new FeedPut calls. The
-        // sleep gives one that already read the old view time to finish before it is unmapped.
-        feedView = IntPtr.Zero; feedMap = IntPtr.Zero;
+        IntPtr v, m;
+        // The fields are cleared under feedGate, so a FeedPut already copying finishes before the
+        // old view is unmapped, and no new one starts on it.
+        lock (feedGate) { v = feedView; m = feedMap; feedView = IntPtr.Zero; feedMap = IntPtr.Zero; }
         // A stop flag of 1 at offset 12 tells readers the feed is ending.
         if (v != IntPtr.Zero) { try { Marshal.WriteInt32(v, 12, 1); } catch (Exception) { } }
         Thread.Sleep(30);
@@ -1358,6 +1359,8 @@ internal sealed class Glass
     // Put the finished picture into the feed; called while outBits still holds it
     private void FeedPut(int w, int h)
     {
+        lock (feedGate)
+        {
         IntPtr v = feedView;
         // The feed holds at most FeedCap bytes, 3840*2160*4 = 33,177,600. A larger frame is
         // skipped without a word, and the generation is left even.
@@ -1382,6 +1385,7 @@ internal sealed class Glass
         feedCount++;
         Marshal.WriteInt32(v, 20, feedCount);
         Marshal.WriteInt32(v, 16, gen + 2);      // even: complete
+        }
     }
 
     public bool Capturable
