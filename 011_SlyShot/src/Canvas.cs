@@ -895,6 +895,7 @@ namespace SlyShot
                 if (penStroke)
                 {
                     penStroke = false;
+                    if (erasing) { erasing = false; Commit(); }
                     // Pen capture was lost mid-stroke, so the stroke ends at the current cursor
                     // position.
                     if (stroke != null) Up(MakePt(PointToClient(Control.MousePosition)));
