@@ -156,7 +156,6 @@ namespace SlyShot
         {
             if (args[0] == "trim" || args[0] == "gif")
             {
-                if (args.Length < 3) return 2;
                 if (args.Length >= 3)
                 {
                     long from = long.Parse(Arg(args, "--from", "0"));
@@ -182,6 +181,7 @@ namespace SlyShot
                     }
                     catch (Exception e) { System.IO.File.WriteAllText(args[2] + ".txt", "error " + e.Message); return 1; }
                 }
+                return 2;
             }
             if (args[0] == "probe")
             {
