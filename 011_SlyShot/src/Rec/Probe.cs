@@ -285,9 +285,9 @@ namespace SlyShot.Rec
 
         public Bitmap At(long ms)
         {
-            // seek only when going backwards or far ahead; otherwise keep
-            // reading forward from where the previous call stopped
-            if (lastMs < 0 || ms < lastMs || ms - lastMs > 1500)
+            // seek only when going backwards, back to the last frame, or far ahead;
+            // otherwise keep reading forward from where the previous call stopped
+            if (lastMs < 0 || ms <= lastMs || ms - lastMs > 1500)
             {
                 IntPtr pv = Marshal.AllocCoTaskMem(24);
                 try
