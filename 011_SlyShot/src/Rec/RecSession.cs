@@ -164,6 +164,9 @@ namespace SlyShot.Rec
             {
                 Log.Line("SlyShot: recording could not start: " + ex.Message);
                 State = "done";
+                Recorder old = rec; rec = null; old.Stopped = null;
+                try { old.Stop(); } catch { }
+                Task.Run(delegate { old.Join(10000); old.Dispose(); });
                 Close();
                 app.Send(Json.Obj("e", "rec.error", "why", ex.Message));
                 app.SessionEnded(this);
