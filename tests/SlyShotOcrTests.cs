@@ -122,4 +122,25 @@ public class SlyShotOcrTests
         Assert.StartsWith("ok w=1400 h=9114 expect=9114 ", File.ReadAllText(png + ".txt"));
         using (var b = new Bitmap(png)) Assert.Equal(9114, b.Height);
     }
+
+    [Fact]
+    public void AGrabThatMatchesNothingIsLeftOutAndTheNextOneJoins()
+    {
+        // Row k of the page has its own colours. The third grab is the first scrolled by 40 rows;
+        // the second is from far down the page and overlaps neither.
+        Func<int, SlyShot.Scroll.RowFrame> grab = from =>
+        {
+            using (var b = new Bitmap(200, 200))
+            {
+                for (int y = 0, k = from; y < 200; y++, k++)
+                    for (int x = 0; x < 200; x++) b.SetPixel(x, y, Color.FromArgb((k * 7919 + x * 31) % 251, (k * 104729 % 241 + x) % 256, k * k % 239));
+                return new SlyShot.Scroll.RowFrame(b);
+            }
+        };
+        var st = new SlyShot.Scroll.Stitcher();
+        st.Add(grab(0));
+        Assert.Equal(-1, st.Add(grab(1000)));
+        Assert.Equal(40, st.Add(grab(40)));
+        Assert.Equal(new[] { 1, 1, 240 }, new[] { st.Failed, st.Joins, st.Height });
+    }
 }

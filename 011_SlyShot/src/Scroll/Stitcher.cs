@@ -132,7 +132,7 @@ namespace SlyShot.Scroll
         {
           double q;
           int k0 = Shift(a0, first[i], Top, Bottom, out q);
-          if (k0 < 0) { Failed++; Log.Add("#" + i + ": no match"); prev = a0; return -1; }
+          if (k0 < 0) { Failed++; Log.Add("#" + i + ": no match"); first.Remove(f); bandsKnown = false; prev = a0; return -1; }
           // The k0 rows just above the bottom strip are the ones that scrolled in. Example: H 600,
           // Bottom 40, k0 150 appends rows 410 to 559.
           AppendRows(first[i], first[i].H - Bottom - k0, k0);
