@@ -131,9 +131,15 @@ internal sealed class ShotApp : ApplicationContext {
                 Directory.CreateDirectory(dir);
                 // Fixed name: each scrolling capture overwrites the previous result.
                 string path = Path.Combine(dir, "scroll_result.png");
-                res.Picture.Save(path, System.Drawing.Imaging.ImageFormat.Png);
-                // The host only gets the path, so the bitmap is released once it is on disk.
-                res.Picture.Dispose();
+                try { res.Picture.Save(path, System.Drawing.Imaging.ImageFormat.Png); }
+                catch (Exception ex) {
+                    Send(Json.Obj("e", "scroll.error", "why", ex.Message));
+                    return;
+                }
+                finally {
+                    // The host only gets the path, so the bitmap is released once the save is over.
+                    res.Picture.Dispose();
+                }
                 Log.Line("SlyShot: scrolling capture done: " + res.Frames + " captures, "
                          + res.Joins + " joins, " + res.W + "x" + res.H + " in " + res.Ms
                          + " ms by " + res.Method + " (" + res.Why + ")");
@@ -193,7 +199,7 @@ internal sealed class ShotApp : ApplicationContext {
         // Disposed windows are dropped before counting, so a closed window never keeps the helper
         // alive.
         forms.RemoveAll(f => f.IsDisposed);
-        if (rec != null) idleSince = DateTime.UtcNow;       // a recording counts as activity
+        if (rec != null || scroll != null) idleSince = DateTime.UtcNow;       // a recording or scrolling capture counts as activity
         videos.RemoveAll(f => f.IsDisposed);
         guides.RemoveAll(f => f.IsDisposed);
         // Any open window keeps resetting the clock, so the 30 seconds count from the moment the
