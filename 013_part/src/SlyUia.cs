@@ -580,7 +580,7 @@ internal static class SlyUia
             }
             else
             {
-                var cr = MakeCache(false);
+                var cr = MakeCache(true);
                 AutomationElementCollection all;
                 using (cr.Activate())
                 {
