@@ -58,6 +58,10 @@ public class EvviViaTests
     {
         Assert.Equal(new[] { "um so I think we should go => So I think we should go", "hello comma world period => hello, world.   [explicit end]" },
             Lines(Tool("dictation-test clean", "um so I think we should go\nhello comma world period\n")));
+        // The cleaner's answer from its own worked example passes the guard, although it drops
+        // almost half the words.
+        string said = "um so yeah i think we should uh meet at three no wait four on thursday|I think we should meet at four on Thursday.";
+        Assert.Equal(new[] { said + " => (ok)" }, Lines(Tool("dictation-test guard", said + "\n")));
         // An INI beside is read without stopping the run (kernel32 is Windows only).
         string ini = Path.Combine(Run.TempDir(), "SlyPilot.ini");
         File.WriteAllText(ini, "[Dictation]\nAddSpace=1\n");

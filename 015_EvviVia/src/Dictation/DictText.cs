@@ -1180,8 +1180,8 @@ sealed class DictText
         if (Rx.IsMatch(pol, "i)^\\s*(i'?m sorry|i am sorry|sorry[,.]|i can(?:no|')t|i cannot|as an ai\\b)") && !Rx.IsMatch(raw, "i)^\\s*(i'?m sorry|i am sorry|sorry[,.]|i can(?:no|')t|i cannot|as an ai\\b)")) return "the model refused";
         // A cleaner shortens speech a great deal: it drops filler and false starts.
         int rw = PolishWords(raw), pw = PolishWords(pol);
-        // With rw = 10, pw must be from 6 to 16.
-        if (rw >= 6 && (pw < rw * 0.6 || pw > rw * 1.6)) return "the length of the answer is far from the text's";
+        // With rw = 10, pw must be at most 16.
+        if (rw >= 6 && pw > rw * 1.6) return "the length of the answer is far from the text's";
         // The cleaner may paraphrase wording but not change the subject: most core words
         // (five letters and longer) must be recognisable in the answer by their first
         // four letters.
