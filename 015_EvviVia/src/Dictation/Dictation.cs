@@ -610,6 +610,7 @@ namespace EvviVia.Dictation
         [ComImport, Guid("8E018A9D-2415-4677-BF08-794EA61F94BB"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         interface ISpellCheckerFactory
             {
+            [PreserveSig] int SupportedLanguages(out IntPtr value);
             [PreserveSig] int IsSupported([MarshalAs(UnmanagedType.LPWStr)] string lang, out int result);
             [PreserveSig] int CreateSpellChecker([MarshalAs(UnmanagedType.LPWStr)] string lang, out IntPtr checker);
             }
