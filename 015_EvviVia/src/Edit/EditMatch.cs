@@ -286,7 +286,7 @@ namespace EvviVia.Edit
         {
             // A count below one is taken as one.
             if (n < 1) n = 1;
-            if (unit == "character")
+            if (unit == "character" && scope != "nth")
             {
                 if (scope == "previous")
                 {
