@@ -91,6 +91,19 @@ public class EvviViaTests
     }
 
     [Fact]
+    public void VocabReadsAPdfWhoseFontMapIsCutShort()
+    {
+        // The ToUnicode map's bfrange block has no closing keyword.
+        string content = "BT /F1 12 Tf (Hello world from a short page) Tj ET", map = "begincmap 1 beginbfrange <20> <7E> <0020>";
+        string pdf = "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n" +
+            "3 0 obj << /Type /Page /Parent 2 0 R /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >> endobj\n" +
+            "4 0 obj << /Type /Font /Subtype /Type1 /ToUnicode 6 0 R >> endobj\n" +
+            "5 0 obj << /Length " + content.Length + " >> stream\n" + content + "\nendstream endobj\n" +
+            "6 0 obj << /Length " + map.Length + " >> stream\n" + map + "\nendstream endobj\n%%EOF\n";
+        Assert.Equal("Hello world from a short page", Tool("vocab-test read", pdf).Trim());
+    }
+
+    [Fact]
     public void TranscribePlansCutsAndWritesSrtVttJson()
     {
         Assert.Equal(new[] { "total=20 => 0.0-20.0", "total=70 quiet=24,50 => 0.0-24.2 24.2-49.8 49.8-70.0" },

@@ -550,7 +550,7 @@ namespace EvviVia.Vocab {
                 int astart = s + (range ? 12 : 11);
                 int ae = t.IndexOf(range ? "endbfrange" : "endbfchar", astart, StringComparison.Ordinal);
                 if (ae < 0) ae = Math.Min(t.Length, astart + 200000);     // no close: surface what there is
-                p = ae + 6;
+                p = Math.Min(t.Length, ae + 6);
                 var a = CTok(t, astart, ae, 400000);
                 int i = 0;
                 if (chars) {
