@@ -60,7 +60,7 @@ namespace EvviVia.Vocab
                 if (typed != "") texts.Add(typed);
                 foreach (string path in DocReader.Expand(Json.Str(v, "paths", "").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries), 500, skipped))
                 {
-                    if (total > MaxChars)
+                    if (total >= MaxChars)
                     {
                         skipped.Add("(more files were left out: about 8 MB of text per scan)");
                         break;
