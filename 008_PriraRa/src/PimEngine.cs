@@ -45,7 +45,7 @@ namespace PriraRa
 
         // A missing end falls back to DURATION, and without that to a day
         // for a date and to zero length for anything else.
-        static DateTime EndOf(IcsComp e, PimWhen start, out bool hasEnd)
+        internal static DateTime EndOf(IcsComp e, PimWhen start, out bool hasEnd)
         {
             hasEnd = true;
             IcsProp de = e.Get("DTEND");

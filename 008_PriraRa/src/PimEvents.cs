@@ -292,8 +292,9 @@ namespace PriraRa
             {
                 var ew = PimTime.Parse(e);
                 // DTEND wins over DURATION. An all-day event with neither lasts one day, any other
-                // event zero.
-                if (ew != null && s != null) return ew.Wall - s.Wall;
+                // event zero. The end is read as the calendar shows it, in its own zone.
+                bool hasEnd;
+                if (ew != null && s != null) return PimCal.EndOf(master, s, out hasEnd) - s.Wall;
             }
             var du = master.Get("DURATION");
             if (du != null) return PimTime.Duration(du.Value);
