@@ -143,9 +143,10 @@ internal static class AgentLink
         if (m != IntPtr.Zero) {
             CloseHandle(m);
             string q = QueueFind();
-            // Sets QueueDir as a side effect. It is never cleared by a later call.
+            // Sets QueueDir as a side effect. A later call that finds no host clears it.
             if (q != "") { QueueDir = q; return new IntPtr(-1); }
         }
+        QueueDir = "";
         return IntPtr.Zero;
     }
 
