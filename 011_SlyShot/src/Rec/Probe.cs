@@ -104,7 +104,7 @@ namespace SlyShot.Rec
                 {
                     // decode-only counting: selecting just video and reading to
                     // the end tells how many frames exist and where the last one lands
-                    r.SetStreamSelection(0xFFFFFFFE, false); // all streams
+                    r.SetStreamSelection(Mf.MF_SOURCE_READER_ALL_STREAMS, false);
                     r.SetStreamSelection(Mf.FIRST_VIDEO_STREAM, true);
                     for (;;)
                     {
@@ -121,7 +121,7 @@ namespace SlyShot.Rec
                             info.LastFrameMs = ts / 10000;
                             Marshal.ReleaseComObject(s);
                         }
-                        if ((flags & 2) != 0) break; // end of stream
+                        if ((flags & Mf.MF_SOURCE_READERF_ENDOFSTREAM) != 0) break;
                     }
                 }
                 return info;
@@ -142,7 +142,7 @@ namespace SlyShot.Rec
             try
             {
                 Mf.MFCreateSourceReaderFromURL(Path.GetFullPath(path), null, out r);
-                r.SetStreamSelection(0xFFFFFFFE, false); // all streams
+                r.SetStreamSelection(Mf.MF_SOURCE_READER_ALL_STREAMS, false);
                 r.SetStreamSelection(Mf.FIRST_AUDIO_STREAM, true);
                 // decode straight to 16-bit PCM instead of guessing the stream's layout
                 IMFMediaType want;
@@ -204,13 +204,13 @@ namespace SlyShot.Rec
                         // range.
                         if (ts / 10000 > toMs) break;
                     }
-                    if ((flags & 2) != 0) break; // end of stream
+                    if ((flags & Mf.MF_SOURCE_READERF_ENDOFSTREAM) != 0) break;
                 }
                 double rms = n > 0 ? Math.Sqrt(sumsq / n) : 0;
                 // Each cycle crosses zero twice, so 880 crossings over one second of counted
                 // samples gives 440 Hz.
-                double asz = n > 0 ? (crossings / 2.0) / ((double)n / rate) : 0;
-                return "arms=" + Math.Round(rms) + " ahz=" + Math.Round(asz) +
+                double hz = n > 0 ? (crossings / 2.0) / ((double)n / rate) : 0;
+                return "arms=" + Math.Round(rms) + " ahz=" + Math.Round(hz) +
                     " arate=" + rate + " asamples=" + n;
             }
             catch (Exception e)
@@ -263,7 +263,7 @@ namespace SlyShot.Rec
             Guid sub = Mf.MF_MT_SUBTYPE; Guid rgb32 = Mf.MFVideoFormat_RGB32;
             want.SetGUID(ref sub, ref rgb32);
             r.SetCurrentMediaType(Mf.FIRST_VIDEO_STREAM, IntPtr.Zero, want);
-            r.SetStreamSelection(0xFFFFFFFE, false); // all streams
+            r.SetStreamSelection(Mf.MF_SOURCE_READER_ALL_STREAMS, false);
             r.SetStreamSelection(Mf.FIRST_VIDEO_STREAM, true);
             IMFMediaType got;
             r.GetCurrentMediaType(Mf.FIRST_VIDEO_STREAM, out got);
@@ -323,7 +323,7 @@ namespace SlyShot.Rec
                     lastMs = ts / 10000;
                     if (ts >= target) { reached = true; break; }
                 }
-                if ((flags & 2) != 0) break; // end of stream
+                if ((flags & Mf.MF_SOURCE_READERF_ENDOFSTREAM) != 0) break;
             }
             // Running out of stream before the target still returns the last frame. It also clears
             // lastMs so the next call seeks instead of reading from the end.

@@ -115,8 +115,7 @@ namespace SlyShot.Rec
 
             ready = new ReadyBar(opt.Pointer, opt.Mic, opt.Sound, opt.Marks);
             ready.Clicked = OnReady;
-            IntPtr hRd = ready.Handle;
-            ready.Layout2(Math.Max(96, (int)GetDpiForWindow(hRd)));
+            ready.Layout2(Math.Max(96, (int)GetDpiForWindow(ready.Handle)));
             ready.PlaceBy(a);
             ready.Show();
 
@@ -183,8 +182,7 @@ namespace SlyShot.Rec
             }
             control = new ControlBar();
             control.Clicked = OnControl;
-            IntPtr hC = control.Handle;
-            control.Layout2(Math.Max(96, (int)GetDpiForWindow(hC)));
+            control.Layout2(Math.Max(96, (int)GetDpiForWindow(control.Handle)));
             // Area is asked again because the window may have moved during the countdown.
             control.PlaceBy(Area());
             control.Show();

@@ -57,7 +57,7 @@ namespace SlyShot.Rec
                     x += w + S(4);
                 }
                 // The note sits after the last button and only adds width when it is not empty.
-                float noteW = Note.Length > 0 ? g.MeasureString(Note, Font2()).Width + S(12) : 0;
+                float noteW = Note.Length > 0 ? g.MeasureString(Note, NoteFont()).Width + S(12) : 0;
                 // The size is set on the client area only, so Location (the top-left anchor) is
                 // left as it is.
                 ClientSize = new Size((int)(x + noteW + S(8)), (int)(h + S(12)));
@@ -65,7 +65,7 @@ namespace SlyShot.Rec
             Invalidate();
         }
 
-        private Font Font2() { return new Font("Segoe UI", S(12), GraphicsUnit.Pixel); }
+        private Font NoteFont() { return new Font("Segoe UI", S(12), GraphicsUnit.Pixel); }
 
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -78,11 +78,11 @@ namespace SlyShot.Rec
                 foreach (var b in Btns)
                 {
                     // A button is drawn brighter while hovered or pressed.
-                    bool tall = b == hover || b == pressed;
+                    bool lit = b == hover || b == pressed;
                     using (var path = Mark.RoundRect(b.R, S(6)))
                     using (var brush = new SolidBrush(b.Toggle && b.On
                         ? Color.FromArgb(Canvas.Accent.R * 7 / 10, Canvas.Accent.G * 7 / 10, Canvas.Accent.B * 8 / 10)
-                        : Color.FromArgb(tall ? 70 : 50, 255, 255, 255)))
+                        : Color.FromArgb(lit ? 70 : 50, 255, 255, 255)))
                         g.FillPath(brush, path);
                     // Text starts 10 in; on a red button it moves right past the dot.
                     float tx = b.R.X + S(10);
@@ -99,7 +99,7 @@ namespace SlyShot.Rec
                 }
                 if (Note.Length > 0)
                 {
-                    using (var nf = Font2())
+                    using (var nf = NoteFont())
                     using (var nb = new SolidBrush(Color.FromArgb(170, 170, 180)))
                     {
                         // The note follows the last button, or the left margin when the bar has no

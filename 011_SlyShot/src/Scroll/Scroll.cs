@@ -29,18 +29,18 @@ static class ScrollCli {
         using (Bitmap bm = Pic.Load(args[1])) {
         // Plain rows are looked up only above 3000 rows; shorter images are cut at fixed 2000-row
         // steps.
-        var rfo = bm.Height > 3000 ? new RowFrame(bm) : null;
+        var rowFrame = bm.Height > 3000 ? new RowFrame(bm) : null;
         for (int top = 0; top < bm.Height; ) {
           // Read in tiles of up to two thousand rows
           const int region = 2000;
-          int bot = Math.Min(bm.Height, top + 2000);
+          int bot = Math.Min(bm.Height, top + region);
           // The cut moves up to a plain row instead of through a letter: strokes
           // cut in two are strokes the engine cannot spell
-          if (bot < bm.Height && rfo != null) {
+          if (bot < bm.Height && rowFrame != null) {
             // For a full tile both terms equal top + 1200. From top 0, a plain row at 1850 gives
             // rows 0 to 1850; finding none keeps 2000.
             int lim = Math.Max(bot - 800, top + region - 800), c = bot;
-            while (c > lim && !rfo.Plain[c]) c--;
+            while (c > lim && !rowFrame.Plain[c]) c--;
             if (c > top + region - 800) bot = c;
           }
           // Read the full width
