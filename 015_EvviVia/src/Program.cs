@@ -35,7 +35,7 @@ namespace EvviVia
         /// redirected to a file or pipe is kept. Any failure is ignored and the output is then
         /// lost.
         /// </summary>
-        static void Console2()
+        static void AttachParentConsole()
         {
             try
             {
@@ -62,8 +62,8 @@ namespace EvviVia
             // LicenseClient.
             LicenseClient.AppVersion = Version;
             // version and verify need no data folder.
-            if (args.Length > 0 && args[0] == "version") { Console2(); Console.WriteLine("EvviVia " + Version + " api " + Api + " build " + ProBuild.Date); return 0; }
-            if (args.Length > 0 && args[0] == "verify") { Console2(); return Verify(args); }
+            if (args.Length > 0 && args[0] == "version") { AttachParentConsole(); Console.WriteLine("EvviVia " + Version + " api " + Api + " build " + ProBuild.Date); return 0; }
+            if (args.Length > 0 && args[0] == "verify") { AttachParentConsole(); return Verify(args); }
 
             if (args.Length > 0 && args[0] == "recorder-test")
                 return DictCli.RecorderTest(args);
@@ -87,15 +87,15 @@ namespace EvviVia
                 return MemoryCli.Run(args);
             if (args.Length > 0 && args[0] == "connectors-mcp")
                 return EvviVia.TalnoVo.ConnectorsProxy.Run(args);
-            if (args.Length > 0 && args[0] == "connectors-signin") { Console2(); return TalnoVo.McpOAuth.Cli(args); }
-            if (args.Length > 0 && args[0] == "connectors-test") { Console2(); return EvviVia.TalnoVo.ConnectorsProxy.Test(args); }
+            if (args.Length > 0 && args[0] == "connectors-signin") { AttachParentConsole(); return TalnoVo.McpOAuth.Cli(args); }
+            if (args.Length > 0 && args[0] == "connectors-test") { AttachParentConsole(); return EvviVia.TalnoVo.ConnectorsProxy.Test(args); }
 
             // These tools all need --data. The licence command opens a window, so it leaves the
             // console alone.
             if (args.Length > 0 && (args[0] == "install" || args[0] == "status" || args[0] == "licence" || args[0] == "remove" || args[0] == "renew"))
             {
                 string data = Arg(args, "--data");
-                if (args[0] != "licence") Console2();
+                if (args[0] != "licence") AttachParentConsole();
                 if (string.IsNullOrEmpty(data)) { Console.Error.WriteLine("--data <data folder> is needed"); return 2; }
                 // Logging points at the data folder before any licensing call runs.
                 Log.Init(data);
@@ -123,7 +123,7 @@ namespace EvviVia
             }
             if (host == 0 || dir == null)
             {
-                Console2();
+                AttachParentConsole();
                 Console.Error.WriteLine("EvviVia is started by SlyPilot. Usage: EvviVia.exe licence|status|install|verify|version (see the first lines of Program.cs)");
                 return 2;
             }

@@ -328,7 +328,7 @@ sealed class DictText
         if (total == 0) { return text; }
         // The index is rebuilt on every call, so changes to the user's lines take effect at once.
         var index = PunctIndex();
-        var ittems = new List<PItem> { null }; // 1-based items
+        var items = new List<PItem> { null }; // 1-based items
         bool anySpoken = false;
         int wi = 1;
         while (wi <= total)
@@ -363,7 +363,7 @@ sealed class DictText
             }
             if (pe != null)
             {
-                var prev = ittems.Count > 1 ? ittems[ittems.Count - 1] : null;
+                var prev = items.Count > 1 ? items[items.Count - 1] : null;
                 // pn is empty when the previous item is a symbol or there is none, so no guard
                 // word can fire right after a symbol.
                 var pn = prev != null && prev.K == "w" ? prev.N : "";
@@ -375,8 +375,8 @@ sealed class DictText
                 {
                     // The word "literal" itself is dropped. anySpoken is set so that the text
                     // returned no longer contains it.
-                    ittems.RemoveAt(ittems.Count - 1);
-                    for (int t = 1; t <= len; t++) { ittems.Add(new PItem { K = "w", T = words[wi + t - 1], N = W[wi + t - 1] }); }
+                    items.RemoveAt(items.Count - 1);
+                    for (int t = 1; t <= len; t++) { items.Add(new PItem { K = "w", T = words[wi + t - 1], N = W[wi + t - 1] }); }
                     anySpoken = true;
                     wi += len;
                     continue;
@@ -409,38 +409,38 @@ sealed class DictText
             // Lc later makes the word after a comma, semicolon, colon or dash go through JoinFix.
             // So "home. Comma. Then we ate" gives "home, then we ate".
             if (pe != null)
-                spLc = Rx.IsMatch(words[wi + pe.W.Length - 1], @"[.?!]$") || (ittems.Count > 1 && ittems[ittems.Count - 1].K == "w" && Rx.IsMatch(ittems[ittems.Count - 1].T, @"[.?!]$"));
+                spLc = Rx.IsMatch(words[wi + pe.W.Length - 1], @"[.?!]$") || (items.Count > 1 && items[items.Count - 1].K == "w" && Rx.IsMatch(items[items.Count - 1].T, @"[.?!]$"));
             if (pe != null)
             {
                 len = pe.W.Length;
-                if (ittems.Count > 1 && ittems[ittems.Count - 1].K == "w")
+                if (items.Count > 1 && items[items.Count - 1].K == "w")
                 {
                     // Before a closer or a line break, trailing marks on the previous word are
                     // removed. For . ? ! the marks , . ; : ? ! go; for other symbols only , . ; :
                     // go, so "really? comma" keeps "really?". A word left empty is removed.
                     if (pe.Cls == "close" || pe.Cls == "nl" || pe.Cls == "para")
                     {
-                        var lw = ittems[ittems.Count - 1];
+                        var lw = items[items.Count - 1];
                         lw.T = Rx.Replace(lw.T, pe.Sym != "" && Rx.Has(".?!", pe.Sym) ? @"[,.;:?!]+$" : @"[,.;:]+$", "");
-                        if (lw.T == "") { ittems.RemoveAt(ittems.Count - 1); }
+                        if (lw.T == "") { items.RemoveAt(items.Count - 1); }
                     }
                 }
                 string cls = pe.Cls;
-                if (pe.Sym == ":" && ittems.Count > 1 && ittems[ittems.Count - 1].K == "w" && Rx.IsMatch(ittems[ittems.Count - 1].N, "^\\d+$") && wi + len <= total && Rx.IsMatch(W[wi + len], "^\\d+$")) { cls = "join"; } // 5:30
-                ittems.Add(new PItem { K = "s", Sym = pe.Sym, Cls = cls, Lc = spLc });
+                if (pe.Sym == ":" && items.Count > 1 && items[items.Count - 1].K == "w" && Rx.IsMatch(items[items.Count - 1].N, "^\\d+$") && wi + len <= total && Rx.IsMatch(W[wi + len], "^\\d+$")) { cls = "join"; } // 5:30
+                items.Add(new PItem { K = "s", Sym = pe.Sym, Cls = cls, Lc = spLc });
                 // A stop on the spoken word itself ("end quote.") follows the symbol.
-                if (pe.Cls == "close" && pe.Sym != "" && Rx.Has(")]}%\"", pe.Sym)) { var mt = Rx.Match(words[wi + len - 1], @"([.?!]+)$"); if (mt.Success) { ittems.Add(new PItem { K = "s", Sym = mt.Groups[1].Value, Cls = "close" }); } }
+                if (pe.Cls == "close" && pe.Sym != "" && Rx.Has(")]}%\"", pe.Sym)) { var mt = Rx.Match(words[wi + len - 1], @"([.?!]+)$"); if (mt.Success) { items.Add(new PItem { K = "s", Sym = mt.Groups[1].Value, Cls = "close" }); } }
                 anySpoken = true;
                 wi += len;
                 continue;
             }
             if (wasLiteral != null && wasLiteral.W.Length > 1) // emit the spoken words as text: "script quote" stays "script quote"
             {
-                for (int t = 0; t < wasLiteral.W.Length; t++) { ittems.Add(new PItem { K = "w", T = words[wi + t], N = W[wi + t] }); }
+                for (int t = 0; t < wasLiteral.W.Length; t++) { items.Add(new PItem { K = "w", T = words[wi + t], N = W[wi + t] }); }
                 wi += wasLiteral.W.Length;
                 continue;
             }
-            ittems.Add(new PItem { K = "w", T = words[wi], N = W[wi] }); wi++;
+            items.Add(new PItem { K = "w", T = words[wi], N = W[wi] }); wi++;
         }
         // When no keyword was taken, the input comes back unchanged, its spacing included.
         if (!anySpoken) { return text; }
@@ -449,9 +449,9 @@ sealed class DictText
         // and line-break items.
         bool attach = false;
         string gluedCap = "";
-        for (int idx = 1; idx < ittems.Count; idx++)
+        for (int idx = 1; idx < items.Count; idx++)
         {
-            var it = ittems[idx];
+            var it = items[idx];
             if (it.K == "w")
             {
                 var wtx = it.T;
@@ -498,7 +498,7 @@ sealed class DictText
                         break;
                 }
         }
-        var last = ittems[ittems.Count - 1];
+        var last = items[items.Count - 1];
         // Only a final . ? ! symbol counts here. A stop left as text on the last word does not.
         explicitEnd = last.K == "s" && last.Cls == "close" && last.Sym.Length == 1 && ".?!".IndexOf(last.Sym[0]) >= 0;
         // A dash at the very end leaves a trailing space, which is removed here.
@@ -538,11 +538,11 @@ sealed class DictText
     public string CleanText(string text, double seconds, DictProfile prof, int peak, out bool explicitEnd)
     {
         explicitEnd = false;
-        bool al = S.English;
+        bool english = S.English;
         // A profile value of 0 turns the step off, a positive value turns it on, and a negative
         // value falls back to the global setting. Filler removal runs only for English.
-        bool doFillers = al && (prof != null && prof.Fillers >= 0 ? prof.Fillers != 0 : S.Fillers);
-        bool doSpoken = (al || HasTable(S.Lang)) && (prof != null && prof.Spoken >= 0 ? prof.Spoken != 0 : S.Spoken);
+        bool doFillers = english && (prof != null && prof.Fillers >= 0 ? prof.Fillers != 0 : S.Fillers);
+        bool doSpoken = (english || HasTable(S.Lang)) && (prof != null && prof.Spoken >= 0 ? prof.Spoken != 0 : S.Spoken);
         // Bracketed tags and (music), (applause) and the like are blanked before any other step,
         // so they never reach the checks below.
         string t = Rx.Trim(Rx.Replace(text, @"i)\[[^\]]*\]|\((?:music|applause|laughter|silence|noise)[^)]*\)", " "));
@@ -551,7 +551,7 @@ sealed class DictText
         if (peak < 2500 && Rx.IsMatch(t, "i)amara\\.org|^(?:subtitles?|captions?|translated|transcribed|subtitled) (?:by|made by)\\b|untertitel(?:ung)? (?:der|von|im auftrag)|sous-titr(?:es?|age) (?:r[\\x{e9}e]alis|par|fr)|subt[\\x{ed}i]tulos (?:por|realizados)|ondertiteld door|sottotitoli (?:a cura|creati)|^www\\.[\\w.-]+$"))
             return "";                                                        // subtitle credits — Whisper's silence hallucinations
         // A sign-off phrase also needs English and under two seconds of audio.
-        if (al && seconds < 2.0 && peak < 2500 && Rx.IsMatch(t, @"i)^(?:thank you|thanks|thanks for watching|thank you for watching|bye|bye bye|you|okay|the end|please subscribe|like and subscribe|subscribe|see you next time|see you in the next video)[.!]*$"))
+        if (english && seconds < 2.0 && peak < 2500 && Rx.IsMatch(t, @"i)^(?:thank you|thanks|thanks for watching|thank you for watching|bye|bye bye|you|okay|the end|please subscribe|like and subscribe|subscribe|see you next time|see you in the next video)[.!]*$"))
             return "";                                                        // pure sign-off hallucination
         if (doFillers)
         {
@@ -578,7 +578,7 @@ sealed class DictText
         // Punct runs for English, for a language with a table, or when the user has entries of
         // their own. It also has to be enabled by the profile or the setting, and doSpoken decides
         // whether line-break words count.
-        if ((al || HasTable(S.Lang)) || S.PunctLines.Count > 0)
+        if ((english || HasTable(S.Lang)) || S.PunctLines.Count > 0)
             if ((prof != null && prof.Punct >= 0 ? prof.Punct != 0 : S.PunctOn))
             {
                 madePunct = true;
@@ -587,15 +587,15 @@ sealed class DictText
                 explicitEnd = expl;
             }
         // spoken line breaks when the punctuation pass did not run
-        if (al && doSpoken && !madePunct)
+        if (english && doSpoken && !madePunct)
         {
             t = Rx.Replace(t, @"i)[,.]?\s*\bnew paragraph\b[.,]?\s*", "\n\n");
             t = Rx.Replace(t, @"i)[,.]?\s*\bnew line\b[.,]?\s*", "\n");
         }
         // Case commands and clock times come after punctuation, so a comma or stop made by Punct
         // ends a case-command run.
-        if (al && S.SymbolsOn) { t = SpokenCase(t); }
-        if (al) { t = ClockTimes(t); }   // "645 a.m." → "6:45 a.m."
+        if (english && S.SymbolsOn) { t = SpokenCase(t); }
+        if (english) { t = ClockTimes(t); }   // "645 a.m." → "6:45 a.m."
         // replacements: CASE-INSENSITIVE whole-word replacement; replacement text is left alone.
         foreach (var raw in S.ReplaceLines)
         {
@@ -626,7 +626,7 @@ sealed class DictText
             // Terms are compared ignoring case, and the first spelling wins.
             if (tset.Add(Rx.Lower(to))) { tt.Add(to); }
         }
-        if (al) { t = FuzzyTerms(t, tt); }
+        if (english) { t = FuzzyTerms(t, tt); }
         return Rx.Trim(t);
     }
 

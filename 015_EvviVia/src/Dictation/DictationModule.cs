@@ -251,12 +251,12 @@ namespace EvviVia.Dictation
                 r.OnChunk = ck => ctx.Core.Post("dict.chunk", Json.Obj(
                     "seq", ck.Seq, "from", ck.From, "to", ck.To, "gap", ck.Gap,
                     "map", ck.Map, "size", ck.Size));
-                var fake = r.Open((uint)Json.Int(v, "dev", 0xFFFFFFFF), Json.Str(v, "fake", ""));
+                var opened = r.Open((uint)Json.Int(v, "dev", 0xFFFFFFFF), Json.Str(v, "fake", ""));
                 // The recorder is kept only when Open returned true; otherwise rec stays null and
                 // stop answers ok false.
-                if (fake) rec = r;
-                Log.Line("microphone " + (fake ? "open (" + r.UsedDevice + ")" : "did not open"));
-                ctx.Core.Post("dict.opened", Json.Obj("ok", fake, "used", r.UsedDevice));
+                if (opened) rec = r;
+                Log.Line("microphone " + (opened ? "open (" + r.UsedDevice + ")" : "did not open"));
+                ctx.Core.Post("dict.opened", Json.Obj("ok", opened, "used", r.UsedDevice));
             }
             catch (Exception e)
             {

@@ -13,7 +13,7 @@ namespace EvviVia.Sync {
     /// </summary>
     public static int Run(string[] a) {
       if (a.Length < 5 || a[1] != "run") return 2;
-      string sections = a[2], outFile = a[3], folder = a[4];
+      string script = a[2], outFile = a[3], folder = a[4];
       Directory.CreateDirectory(folder);
       // The engine's shared folder. Every simulated PC syncs through it, while state and
       // workspaces live under "pc_<name>".
@@ -25,7 +25,7 @@ namespace EvviVia.Sync {
       var log = new StringBuilder();
       int minute = 0;
       DateTime t0 = new DateTime(2026, 10, 29, 12, 0, 0, DateTimeKind.Utc);
-      foreach (string line in File.ReadAllLines(sections, Encoding.UTF8)) {
+      foreach (string line in File.ReadAllLines(script, Encoding.UTF8)) {
         string l = line.TrimEnd();
         if (l == "" || l.StartsWith("##")) continue;
         // At most 4 parts, so a text in the fourth keeps its spaces.

@@ -88,12 +88,11 @@ namespace EvviVia.TalnoVo
         {
             List<Ev> list = new List<Ev>();
             Ev cur = null; int nest = 0;
-            foreach (Prop raw in Unfold(text)
+            foreach (Prop p in Unfold(text)
                 .Where(l => l.Length > 0)
                 .Select(ParseLine)
                 .Where(p => p != null))
             {
-                Prop p = raw;
                 if (p.Name == "BEGIN")
                 {
                     // Any BEGIN inside an entry, including another VEVENT, only raises the depth,

@@ -924,9 +924,9 @@ namespace EvviVia.TalnoVo
 
                         steps++;
                         retryAttempt = 0; // a new step is being made: the model had an answer
-                        string ltName = ShortTool(Json.Str(r, "toolName", ""));
-                        string ltId = Json.Str(r, "toolCallId", "");
-                        toolStarted[ltId] = DateTime.UtcNow;
+                        string toolName = ShortTool(Json.Str(r, "toolName", ""));
+                        string startCallId = Json.Str(r, "toolCallId", "");
+                        toolStarted[startCallId] = DateTime.UtcNow;
                         string args = "";
                         object a;
                         if (r.TryGetValue("args", out a) && a != null) args = Json.Write(a);
@@ -934,7 +934,7 @@ namespace EvviVia.TalnoVo
                         // Text streamed before the tool call goes out before its step, so the apps
                         // show both in order.
                         FlushText();
-                        ctx.Core.Post("talnovo.step", Json.Obj("task", task, "n", steps, "tool", ltName, "args", args, "phase", "start"));
+                        ctx.Core.Post("talnovo.step", Json.Obj("task", task, "n", steps, "tool", toolName, "args", args, "phase", "start"));
                         // The step that crosses the limit is still reported, then aborted: with
                         // maxSteps 20 the abort goes out as the 21st step starts. stopWhy keeps
                         // the first reason when several limits are hit.
@@ -946,9 +946,9 @@ namespace EvviVia.TalnoVo
                         break;
 
                     case "tool_execution_end":
-                        string letId = Json.Str(r, "toolCallId", "");
-                        DateTime self;
-                        int ms = toolStarted.TryGetValue(letId, out self) ? (int)(DateTime.UtcNow - self).TotalMilliseconds : 0;
+                        string endCallId = Json.Str(r, "toolCallId", "");
+                        DateTime startedAt;
+                        int ms = toolStarted.TryGetValue(endCallId, out startedAt) ? (int)(DateTime.UtcNow - startedAt).TotalMilliseconds : 0;
                         long dur = Json.Int(r, "durationMs", -1);
                         // The engine's own duration wins. The local clock is the fallback, and the
                         // value is 0 when the start was never seen.
@@ -1047,8 +1047,7 @@ namespace EvviVia.TalnoVo
                 delta = pendingDelta.ToString();
                 pendingDelta.Clear();
             }
-            string t = task;
-            ctx.Core.Post("talnovo.text", Json.Obj("task", t, "delta", delta));
+            ctx.Core.Post("talnovo.text", Json.Obj("task", task, "delta", delta));
         }
 
         // === The look-out (tick) ===

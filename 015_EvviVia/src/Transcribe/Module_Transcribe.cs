@@ -25,7 +25,7 @@ namespace EvviVia.Transcribe {
             var started = false;
             IMFSourceReader reader = null;
             try {
-                Mf.MFStartup(0x20070, 0);
+                Mf.MFStartup(Mf.MF_VERSION, Mf.MFSTARTUP_FULL);
                 started = true;
                 try {
                     Mf.MFCreateSourceReaderFromURL(Path.GetFullPath(file), IntPtr.Zero, out reader);
@@ -33,8 +33,8 @@ namespace EvviVia.Transcribe {
                     throw new InvalidOperationException("Windows cannot open this file as audio or video (" + Path.GetExtension(file) + "): " + HResultWords(ex.ErrorCode));
                 }
                 try {
-                    reader.SetStreamSelection(0xFFFFFFFEu, false);
-                    reader.SetStreamSelection(0xFFFFFFFDu, true);
+                    reader.SetStreamSelection(Mf.ALL_STREAMS, false);
+                    reader.SetStreamSelection(Mf.FIRST_AUDIO_STREAM, true);
                 } catch (COMException) {
                     throw new InvalidOperationException("this file has no audio");
                 }
@@ -56,21 +56,21 @@ namespace EvviVia.Transcribe {
                     // Setting the output type asks the reader to convert to exactly this PCM
                     // format. A failure here means Windows has no conversion path for this file's
                     // audio.
-                    reader.SetCurrentMediaType(0xFFFFFFFDu, IntPtr.Zero, want);
+                    reader.SetCurrentMediaType(Mf.FIRST_AUDIO_STREAM, IntPtr.Zero, want);
                 } catch (COMException ex) {
                     throw new InvalidOperationException("Windows has no decoder for the audio of this file: " + HResultWords(ex.ErrorCode));
                 }
-                long samples = 0;
+                long bytesWritten = 0;
                 // FileShare.Read lets the raw file be read while it is still being written.
                 using (var fs = new FileStream(rawPath, FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 16)) {
                     for (; ; ) {
                         ct.ThrowIfCancellationRequested();
                         uint flags; long stamp; IMFSample s;
-                        int hr = reader.ReadSample(0xFFFFFFFDu, 0, out _, out flags, out stamp, out s);
+                        int hr = reader.ReadSample(Mf.FIRST_AUDIO_STREAM, 0, out _, out flags, out stamp, out s);
                         if (hr < 0) {
                             throw new InvalidOperationException("reading the audio failed: " + HResultWords(hr));
                         }
-                        if ((flags & 2) != 0) {
+                        if ((flags & Mf.ENDOFSTREAM) != 0) {
                             break; // end of stream
                         }
                         // A read can return no sample without the end-of-stream flag. The loop
@@ -87,9 +87,9 @@ namespace EvviVia.Transcribe {
                         Marshal.Copy(p, bytes, 0, len);
                         buf.Unlock();
                         fs.Write(bytes, 0, len);
-                        // samples accumulates byte counts (len), not sample counts. The 800 MB
+                        // bytesWritten adds up byte counts (len), not sample counts. The 800 MB
                         // check below and the caller's division by 2 both depend on that.
-                        samples += len;
+                        bytesWritten += len;
                         // Each ReadSample hands back a new sample and buffer. Releasing them on
                         // every pass keeps a long file from holding all of them until the reader
                         // is released.
@@ -98,12 +98,12 @@ namespace EvviVia.Transcribe {
                         // An hour at 16 kHz mono is about 115 MB on disk; stop
                         // at 800 MB, a little over seven hours, instead of
                         // filling the disk silently.
-                        if (samples > 800L * 1024 * 1024) {
+                        if (bytesWritten > 800L * 1024 * 1024) {
                             throw new InvalidOperationException("this recording is longer than seven hours: cut it into parts first");
                         }
                     }
                 }
-                return samples;
+                return bytesWritten;
             } finally {
                 if (reader != null) {
                     try {
