@@ -77,8 +77,7 @@ public static class PimCli {
             if (verb == "cal" || verb == "task" || verb == "event" || verb == "action" || verb == "quick" ||
                 verb == "zone" || verb == "backup" || verb == "restore" || verb == "snapshot" || verb == "sync" ||
                 verb == "migrate") {
-                var v2 = verb;
-                return PimStore.Locked(() => Run2(v2, a, now));
+                return PimStore.Locked(() => RunLocked(verb, a, now));
             }
 
             // Reminder requests:
@@ -426,12 +425,12 @@ public static class PimCli {
         return true;
     }
 
-    static int Run2(string verb, string[] a, DateTime now) {
+    static int RunLocked(string verb, string[] a, DateTime now) {
         string sub = a.Length > 1 ? a[1] : "";
         switch (verb) {
             case "cal":    return CalVerb(sub, a);
             case "task":   return TaskVerb(sub, a, now);
-            case "event":  return EventVerb2(sub, a, now);
+            case "event":  return EventVerb(sub, a, now);
             case "zone":   return ZoneVerb(sub, a, now);
             case "backup": case "restore": return BackupVerb(verb, a);
             case "action": return ActionVerb(sub, a);
@@ -715,11 +714,11 @@ public static class PimCli {
             var r = text.Trim() == "" ? null : PimPhrase.Parse(text, now, opts);
             var notes = new List<string>();
             if (r != null) notes.AddRange(r.Notes);
-            var reading = FromReading(r, a, text.Trim(), now, notes);
+            var made = FromReading(r, a, text.Trim(), now, notes);
             // The reading may leave no words even when text was given.
-            if (reading.Title.Trim() == "") return Fail("empty", "a task needs words", 1);
-            reading = PimStore.Add(reading);
-            Console.WriteLine("{\"ok\":true,\"id\":" + J(reading.Uid) + ",\"item\":" + TaskJson(reading) +
+            if (made.Title.Trim() == "") return Fail("empty", "a task needs words", 1);
+            made = PimStore.Add(made);
+            Console.WriteLine("{\"ok\":true,\"id\":" + J(made.Uid) + ",\"item\":" + TaskJson(made) +
                 ",\"notes\":" + NotesJson(notes) + "}");
             return 0;
         }
@@ -996,7 +995,7 @@ public static class PimCli {
     static int AddEventFromReading(PhraseReading r, string[] a) =>
         AddEventFrom(r, a, "", PimStore.Clock(), "event");
 
-    static int EventVerb2(string sub, string[] a, DateTime now) {
+    static int EventVerb(string sub, string[] a, DateTime now) {
         var id  = Arg(a, "--id", "");
         var rid = Arg(a, "--rid", "");
         var scope = Arg(a, "--scope", "all");
@@ -1164,7 +1163,7 @@ public static class PimCli {
                 if (moment == "") return Fail("usage", "--moment <yyyyMMddTHHmmss>", 2);
                 // Fired and snooze marks go on the UID of the first event that PimCal.Events
                 // returns from this file.
-                PimEvents.MarkFired(ev0(doc), rid, moment);
+                PimEvents.MarkFired(FirstUid(doc), rid, moment);
                 Console.WriteLine("{\"ok\":true}");
                 return 0;
             }
@@ -1184,8 +1183,8 @@ public static class PimCli {
                 var moment = Arg(a, "--moment", "");
                 // The moment is marked fired before the snooze, so the alarm that was just shown
                 // does not count as pending again.
-                if (moment != "") PimEvents.MarkFired(ev0(doc), rid, moment);
-                PimEvents.Snooze(ev0(doc), rid, to);
+                if (moment != "") PimEvents.MarkFired(FirstUid(doc), rid, moment);
+                PimEvents.Snooze(FirstUid(doc), rid, to);
                 Console.WriteLine("{\"ok\":true,\"until\":" + J(to.ToString("yyyyMMdd'T'HHmmss", Inv)) + "}");
                 return 0;
             }
@@ -1223,8 +1222,8 @@ public static class PimCli {
                     if (rr.HasDuration) ch["end"] = StampS(rr.Start + rr.Duration, false);
                     if (rr.Rrule != "") ch["rrule"] = rr.Rrule;
                 }
-                var newRid = PimEvents.Update(path, rid, scope, ch);
-                Console.WriteLine("{\"ok\":true,\"new\":" + J(newRid) + "}");
+                var newUid = PimEvents.Update(path, rid, scope, ch);
+                Console.WriteLine("{\"ok\":true,\"new\":" + J(newUid) + "}");
                 return 0;
             }
         }
@@ -1232,7 +1231,7 @@ public static class PimCli {
     }
 
     /// The uid of the first event in the document, or "".
-    static string ev0(IcsComp doc) {
+    static string FirstUid(IcsComp doc) {
         foreach (var c in PimCal.Events(doc)) return c.Text("UID");
         return "";
     }
@@ -1296,7 +1295,7 @@ public static class PimCli {
             IcsComp heldVcal;
             var heldEv = FirstEvent(heldDoc, out heldVcal);
             // heldSeq stays "0" when the held file has no master event.
-            if (heldEv != null) { var seq2 = PimPeople.Sequence(heldEv); heldSeq = seq2.ToString(Inv); }
+            if (heldEv != null) heldSeq = PimPeople.Sequence(heldEv).ToString(Inv);
         }
         string mine = "";
         // --me is trimmed and lower-cased, and the last attendee matching it wins.

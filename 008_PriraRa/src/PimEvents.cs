@@ -430,7 +430,7 @@ namespace PriraRa
             var len = LengthOf(master, start0);
             var recurring = master.Get("RRULE") != null || master.All("RDATE").Count > 0;
 
-            string newPath = "";
+            string newUid = "";
             // A non-recurring event, scope "all" or an empty rid edits the master, measured from
             // its own times.
             if (!recurring || scope == "all" || rid == "")
@@ -497,22 +497,22 @@ namespace PriraRa
                         var rule0 = Rrule.Parse(r); var newCount = 0;
                         if (rule0.Count > 0)
                         {
-                            var occ = new List<DateTime>(); var fl = new List<DateTime>();
+                            var noExdates = new List<DateTime>(); var noRdates = new List<DateTime>();
                             bool trunc;
                             // Counts the occurrences from the series start up to ridMaster, so the
                             // later series keeps the remainder. With COUNT=10 and three starts
                             // before ridMaster, the later series gets COUNT=7. Math.Max keeps it
                             // at one or more.
-                            var earlier = PimRecur.Starts(rule0, start0.Wall, len, start0.Wall, ridMaster, occ, fl, out trunc);
+                            var earlier = PimRecur.Starts(rule0, start0.Wall, len, start0.Wall, ridMaster, noExdates, noRdates, out trunc);
                             newCount = Math.Max(1, rule0.Count - earlier.Count);
                         }
-                        // The clone is taken before RuleCut changes the master's RRULE at 479, so
+                        // The clone is taken before RuleCut changes the master's RRULE below, so
                         // the later series starts from the uncut rule held in r.
                         var later = Clone(master);
-                        newPath = PimStore.NewUid(); later.Set("UID", newPath);
+                        newUid = PimStore.NewUid(); later.Set("UID", newUid);
                         later.Set("DTSTAMP", Now()); later.Set("CREATED", Now());
                         // All EXDATEs are dropped from the copy; only those on or after the fork
-                        // are added back below. The master then loses those same ones at 480.
+                        // are added back below. The master then loses those same ones below.
                         later.Remove("EXDATE");
                         SetWhen(later.Get("DTSTART"), ridMaster, start0, allDay);
                         if (later.Get("DTEND") == null) later.Items.Add(new IcsProp("DTEND", ""));
@@ -539,7 +539,7 @@ namespace PriraRa
                         // set (they were edits of specific occurrences).
                         var carry = new List<IcsComp>();
                         // Overrides are collected before the master's file is changed. They leave
-                        // the old file and are given the new UID at 494, so they attach to the
+                        // the old file and are given the new UID below, so they attach to the
                         // later series.
                         foreach (var hc in PimCal.Events(doc))
                         {
@@ -566,16 +566,16 @@ namespace PriraRa
                         laterDoc.Items.Add(new IcsProp("VERSION", "2.0"));
                         laterDoc.Items.Add(new IcsProp("PRODID", "-//BelvaRia//PriraRa 1//EN"));
                         laterDoc.Items.Add(later);
-                        foreach (var hc in carry) { hc.Set("UID", newPath); laterDoc.Items.Add(hc); }
+                        foreach (var hc in carry) { hc.Set("UID", newUid); laterDoc.Items.Add(hc); }
                         var newText2 = Ics.Write(new IcsComp("") { Items = { laterDoc } });
-                        var np = Path.Combine(Path.GetDirectoryName(path), newPath + ".ics");
+                        var np = Path.Combine(Path.GetDirectoryName(path), newUid + ".ics");
                         var old2 = Ics.Write(doc);
                         // Both files are written in one group: the new series and the old one cut
                         // short.
                         PimStore.Grouped(delegate { PimStore.Put(np, newText2); PimStore.Put(path, old2); });
                         PimStore.Refresh();
                         // Returns here, so the "cal" handling below does not run for a split.
-                        return newPath;
+                        return newUid;
                     }
                 }
             }
@@ -600,7 +600,7 @@ namespace PriraRa
                 else PimStore.Put(path, text);
             });
             PimStore.Refresh();
-            return newPath;
+            return newUid;
         }
 
         /// <summary>Change the whole event.</summary>

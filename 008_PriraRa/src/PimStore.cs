@@ -679,14 +679,14 @@ namespace PriraRa
             // A rule the parser cannot handle yields no next date, so the to-do is completed
             // instead.
             if (rr.Unsupported) return DateTime.MinValue;
-            bool doneAll;
+            bool truncated;
             DateTime start = r.Dtstart == DateTime.MinValue ? r.Due : r.Dtstart;
             // A date-only series is stepped from midnight.
             if (r.DueDateOnly) start = start.Date;
             // Looks up to three years past `after` and returns the first occurrence strictly later
             // than it. For example, a daily 9:00 rule with `after` at 9:00 today gives 9:00
             // tomorrow.
-            foreach (DateTime d in PimRecur.Starts(rr, start, TimeSpan.Zero, after, after.AddYears(3), new List<DateTime>(), new List<DateTime>(), out doneAll))
+            foreach (DateTime d in PimRecur.Starts(rr, start, TimeSpan.Zero, after, after.AddYears(3), new List<DateTime>(), new List<DateTime>(), out truncated))
                 if (d > after) return d;
             return DateTime.MinValue;
         }

@@ -90,12 +90,12 @@ namespace PriraRa {
 
         // Parse a file and write it again, to check that the writer keeps up with the reader.
         static int RoundTrip(string[] a) {
-            string a1 = Arg(a, "--file", ""), a2 = Arg(a, "--out", "");
-            if (a1 == "" || a2 == "") { Console.WriteLine("ERR usage"); return 2; }
-            IcsComp root = Ics.Parse(File.ReadAllText(a1, new UTF8Encoding(false)));
+            string inPath = Arg(a, "--file", ""), outPath = Arg(a, "--out", "");
+            if (inPath == "" || outPath == "") { Console.WriteLine("ERR usage"); return 2; }
+            IcsComp root = Ics.Parse(File.ReadAllText(inPath, new UTF8Encoding(false)));
             string s = Ics.Write(root);
             // UTF8Encoding(false) writes no byte order mark.
-            File.WriteAllText(a2, s, new UTF8Encoding(false));
+            File.WriteAllText(outPath, s, new UTF8Encoding(false));
             return 0;
         }
 
