@@ -70,8 +70,7 @@ internal static partial class SlyCursor
             {
                 // Angles run from 0 to below 360, so n = 8 gives 0, 45 … 315 and the last frame
                 // does not repeat the first.
-                var fr = Rotate(src, 360.0 * s / n);
-                c.Frames.Add(new List<Img> { fr });
+                c.Frames.Add(new List<Img> { Rotate(src, 360.0 * s / n) });
             }
             // Jif is in 1/60 s. With n = 8 each frame gets 6 (100 ms) and a turn takes 48. With n
             // = 36 it gets 1, raised to 2, so a turn takes 72.
@@ -189,7 +188,7 @@ internal static partial class SlyCursor
             p.Frames.Add(row);
             // Delays are read only from the last group after the sort, which is the largest size.
             // Delays on other sizes' lines are ignored.
-            var by16 = by[by.Count - 1]; int dly = by16.Value[Math.Min(j, by16.Value.Count - 1)].Value;
+            var largest = by[by.Count - 1]; int dly = largest.Value[Math.Min(j, largest.Value.Count - 1)].Value;
             // For example, 100 ms gives (6000 + 500) / 1000 = 6. A delay of 0 ms, or none, gives 0
             // and is raised to 1. The cap of 600 limits a frame to 10 s.
             rates.Add(Math.Max(1, Math.Min(600, (dly * 60 + 500) / 1000)));   // milliseconds -> the file's 1/60 s rate, rounded

@@ -343,10 +343,10 @@ internal static partial class SlyCursor
         // Only a listed kind is accepted, compared in lower case. Anything else keeps the default
         // chosen by MakeLook.
         if (!string.IsNullOrEmpty(busy) && Array.IndexOf(BusyKinds, busy.ToLowerInvariant()) >= 0) k.Busy = busy.ToLowerInvariant();
-        string done = "";
+        string chosenTheme = "";
         // The theme is matched ignoring case, and the listed spelling is stored. An unknown or
-        // null theme leaves done as "", which means no theme.
-        foreach (var tn in Themes) if (string.Equals(tn[0], theme, StringComparison.OrdinalIgnoreCase)) { k.Theme = tn[0]; done = tn[0]; }
+        // null theme leaves chosenTheme as "", which means no theme.
+        foreach (var tn in Themes) if (string.Equals(tn[0], theme, StringComparison.OrdinalIgnoreCase)) { k.Theme = tn[0]; chosenTheme = tn[0]; }
         Directory.CreateDirectory(dir);
         var made = new StringBuilder();
         int n = 0;
@@ -376,8 +376,8 @@ internal static partial class SlyCursor
         string sname = StyleName(k.Style);
         if (string.IsNullOrEmpty(name)) name = "BelvaRia " + sname;
         string about = sname + " pointers" + (mirror ? " for the left hand" : "") + " drawn by BelvaRia on this PC, in " + ColorWord(k.Fill)
-            + (done != "" ? ", with " + ThemeWords(done) : "")
-            + (done == "" && k.Busy != "ring" ? "; the busy pointer is " + BusyWords(k.Busy) : "") + ". Free to use and share (CC0).";
+            + (chosenTheme != "" ? ", with " + ThemeWords(chosenTheme) : "")
+            + (chosenTheme == "" && k.Busy != "ring" ? "; the busy pointer is " + BusyWords(k.Busy) : "") + ". Free to use and share (CC0).";
         return "{\"ok\":true,\"kind\":\"made\",\"how\":\"drawn\",\"name\":" + Q(name) + ",\"author\":\"BelvaRia\",\"licence\":\"CC0-1.0\","
             + "\"about\":" + Q(about) + ",\"origin\":\"belvaria\",\"version\":\"1\",\"cover\":\"\",\"licencefile\":\"\",\"enlarged\":0,"
             + "\"variants\":[],\"variant\":\"\",\"roles\":[" + made + "],\"problems\":[]}";

@@ -235,16 +235,16 @@ internal static partial class SlyCursor {
             Put(s, Ell(0.4f, 0.4f, 7.2f, 8.2f), cx, cy, r, rot, null, false, 1);
             Put(s, Ell(-6.8f, -5.2f, 3, 3), cx, cy, r, rot, Rgb(0xFFF1B8), false, 1);
             Put(s, Ell(3.8f, -5.2f, 3, 3), cx, cy, r, rot, Rgb(0xFFF1B8), false, 1);
-            Put(s, RRect(-1, -6.6f, 2, 14, 1), cx, cy, r, rot, Rgb(0x2B2B3A), false, 1);
+            Put(s, RRect(-1, -6.6f, 2, 14, 1), cx, cy, r, rot, ol, false, 1);
             break;
         case 'A':
             Put(s, Ell(-3.6f, -10, 5.2f, 7.2f), cx, cy, r, rot, Rgb(0xE6F4FF), false, 1);
             Put(s, Ell(0.6f, -10, 5.2f, 7.2f), cx, cy, r, rot, Rgb(0xE6F4FF), false, 1);
-            Put(s, Poly(0, P(7, -1), P(10.6f, 0), P(7, 1)), cx, cy, r, rot, Rgb(0x2B2B3A), false, 1);
+            Put(s, Poly(0, P(7, -1), P(10.6f, 0), P(7, 1)), cx, cy, r, rot, ol, false, 1);
             Put(s, Ell(-7.4f, -4.6f, 14.8f, 9.6f), cx, cy, r, rot, Rgb(0xFFC400), false, 1);
             Put(s, RRect(-2.8f, -4.4f, 2.2f, 9.2f, 0.4f), cx, cy, r, rot, null, true, 1);
             Put(s, RRect(1.6f, -4.2f, 2.2f, 8.8f, 0.4f), cx, cy, r, rot, null, true, 1);
-            Put(s, Ell(-10.4f, -3.2f, 5.2f, 6.2f), cx, cy, r, rot, Rgb(0x2B2B3A), false, 1);
+            Put(s, Ell(-10.4f, -3.2f, 5.2f, 6.2f), cx, cy, r, rot, ol, false, 1);
             break;
         case 'K':
             for (int i = 0; i < 4; i++) {
@@ -282,12 +282,12 @@ internal static partial class SlyCursor {
             Put(s, Ell(3.2f, -3, 7.2f, 7.2f), cx, cy, r, rot, Rgb(0xF4F8FF), false, 1);
             break;
         case 'c': {
-            List<PointF> s8 = new List<PointF> { P(0, -10) };
+            List<PointF> drop = new List<PointF> { P(0, -10) };
             // The arc runs -30° to 210° in 12° steps (21 points), passing through 90°, which is
             // the bottom in y-down coordinates. The single point (0,-10) replaces the top 120° of
             // the arc and closes it to a point.
-            for (int a = -30; a <= 210; a += 12) s8.Add(P(6.6f * (float)Math.Cos(a * Math.PI / 180), 3.2f + 6.6f * (float)Math.Sin(a * Math.PI / 180)));
-            Put(s, Poly(0, s8.ToArray()), cx, cy, r, rot, Rgb(0x4DA6FF), false, 1);
+            for (int a = -30; a <= 210; a += 12) drop.Add(P(6.6f * (float)Math.Cos(a * Math.PI / 180), 3.2f + 6.6f * (float)Math.Sin(a * Math.PI / 180)));
+            Put(s, Poly(0, drop.ToArray()), cx, cy, r, rot, Rgb(0x4DA6FF), false, 1);
             Put(s, Ell(-4.2f, 0.4f, 2.2f, 3.6f), cx, cy, r, rot, Rgb(0xB5DBFF), false, 1);
             break; }
         case 'd': {

@@ -500,13 +500,13 @@ static partial class SlyCursor
         float ox = 4.4f, oy = -1.4f, r2 = 7.4f, r1 = 9f;
         // The circles are sampled in 3° steps, 120 per turn. The modulo-120 wrap indexes these
         // arrays, so they need at least 120 entries.
-        bool[] inO = new bool[MaxFrames]; PointF[] octa = new PointF[MaxFrames];
+        bool[] inO = new bool[MaxFrames]; PointF[] outerPts = new PointF[MaxFrames];
         for (int i = 0; i < MaxFrames; i++)
         {
             double b = i * Math.PI * 2 / 120;
-            octa[i] = P(r1 * (float)Math.Cos(b), r1 * (float)Math.Sin(b));
+            outerPts[i] = P(r1 * (float)Math.Cos(b), r1 * (float)Math.Sin(b));
             // An outer-ring point is kept when it lies outside the biting circle.
-            inO[i] = Math.Sqrt((octa[i].X - ox) * (octa[i].X - ox) + (octa[i].Y - oy) * (octa[i].Y - oy)) >= r2;
+            inO[i] = Math.Sqrt((outerPts[i].X - ox) * (outerPts[i].X - ox) + (outerPts[i].Y - oy) * (outerPts[i].Y - oy)) >= r2;
         }
         int start = 0;
         // The start is a kept point whose predecessor is not kept. If there are several runs, the
@@ -514,18 +514,18 @@ static partial class SlyCursor
         for (int i = 0; i < MaxFrames; i++) if (inO[i] && !inO[(i + 119) % 120]) start = i;
         // This walks forward until the first point that is not kept, so only one contiguous arc is
         // collected.
-        for (int k = 0; k < MaxFrames && inO[(start + k) % 120]; k++) oa.Add(octa[(start + k) % 120]);
-        bool[] inI = new bool[MaxFrames]; PointF[] inna = new PointF[MaxFrames];
+        for (int k = 0; k < MaxFrames && inO[(start + k) % 120]; k++) oa.Add(outerPts[(start + k) % 120]);
+        bool[] inI = new bool[MaxFrames]; PointF[] innerPts = new PointF[MaxFrames];
         for (int i = 0; i < MaxFrames; i++)
         {
             double b = i * Math.PI * 2 / 120;
-            inna[i] = P(ox + r2 * (float)Math.Cos(b), oy + r2 * (float)Math.Sin(b));
+            innerPts[i] = P(ox + r2 * (float)Math.Cos(b), oy + r2 * (float)Math.Sin(b));
             // An inner-ring point is kept when it lies inside the outer circle.
-            inI[i] = Math.Sqrt(inna[i].X * inna[i].X + inna[i].Y * inna[i].Y) <= r1;
+            inI[i] = Math.Sqrt(innerPts[i].X * innerPts[i].X + innerPts[i].Y * innerPts[i].Y) <= r1;
         }
-        int st2 = 0;
-        for (int i = 0; i < MaxFrames; i++) if (inI[i] && !inI[(i + 119) % 120]) st2 = i;
-        for (int k = 0; k < MaxFrames && inI[(st2 + k) % 120]; k++) ob.Add(inna[(st2 + k) % 120]);
+        int innerStart = 0;
+        for (int i = 0; i < MaxFrames; i++) if (inI[i] && !inI[(i + 119) % 120]) innerStart = i;
+        for (int k = 0; k < MaxFrames && inI[(innerStart + k) % 120]; k++) ob.Add(innerPts[(innerStart + k) % 120]);
         ob.Reverse();                          // inner ring reversed so the two arcs weld into one band
         oa.AddRange(ob);
         return oa.ToArray();

@@ -73,9 +73,9 @@ internal static partial class SlyCursor
                         if (a == 0) continue;
                         // Unpremultiply with rounding, capped at 255 for channels brighter than
                         // alpha. For a=128 and c=64: (64*255+64)/128 = 128.
-                        int red = (int)Math.Min(255, ((ulong)((px >> 16 & 255) * 255UL) + (uint)a / 2) / (uint)a);
-                        int gr = (int)Math.Min(255, ((ulong)((px >> 8 & 255) * 255UL) + (uint)a / 2) / (uint)a);
-                        int bl = (int)Math.Min(255, ((ulong)((px & 255) * 255UL) + (uint)a / 2) / (uint)a);
+                        int red = (int)Math.Min(255, ((px >> 16 & 255) * 255UL + (uint)a / 2) / (uint)a);
+                        int gr = (int)Math.Min(255, ((px >> 8 & 255) * 255UL + (uint)a / 2) / (uint)a);
+                        int bl = (int)Math.Min(255, ((px & 255) * 255UL + (uint)a / 2) / (uint)a);
                         img.Px[i] = (a << 24) | (red << 16) | (gr << 8) | bl;
                     }
                 }
