@@ -21,7 +21,7 @@ namespace ZenriDex
             {
                 CreateParams cp = base.CreateParams;
                 // Layered plus transparent lets clicks fall through to the windows below.
-                cp.ExStyle |= Native.WS_EX_LAYERED | Native.WS_EX_TRANSPARENT | Native.WS_EX_TOOLWINDOW | Native.WS_EX_NOACTIVATE | 0x8; // WS_EX_TOPMOST
+                cp.ExStyle |= Native.WS_EX_LAYERED | Native.WS_EX_TRANSPARENT | Native.WS_EX_TOOLWINDOW | Native.WS_EX_NOACTIVATE | Native.WS_EX_TOPMOST;
                 return cp;
             }
         }

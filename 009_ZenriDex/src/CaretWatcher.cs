@@ -205,8 +205,8 @@ namespace ZenriDex
                     if (fe == null) return;
                     object pat;
                     if (!fe.TryGetCurrentPattern(APt.Pattern, out pat)) return;
-                    var doc1 = (APt)pat;
-                    AText.TextPatternRange[] sel = doc1.GetSelection();
+                    var textPattern = (APt)pat;
+                    AText.TextPatternRange[] sel = textPattern.GetSelection();
                     if (sel == null || sel.Length == 0) return;
                     // The selection is cloned so that expanding it does not change sel[0].
                     AText.TextPatternRange rng = sel[0].Clone();

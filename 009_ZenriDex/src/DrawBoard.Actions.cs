@@ -88,21 +88,21 @@ sealed partial class DrawBoard : Form {
         if (ZoomActive && !locked) LockView();   // keep it where it was put
         // The picture is copied into a bitmap the stroke owns, so the caller may dispose src
         // afterwards, as PasteImage does.
-        Bitmap opaque = new Bitmap(src.Width, src.Height,
+        Bitmap copy = new Bitmap(src.Width, src.Height,
             System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
-        using (Graphics gr = Graphics.FromImage(opaque)) {
+        using (Graphics gr = Graphics.FromImage(copy)) {
             gr.DrawImage(src, 0, 0, src.Width, src.Height);
         }
         // Only shrinks, never enlarges. On a 1920 by 1080 screen, a 2000 by 500 picture gives k =
         // min(1, 0.576, 1.296) = 0.576, so it is drawn at 1152 by 288.
-        float k = Math.Min(1f, Math.Min(mon.Width * 0.6f / opaque.Width,
-                                        mon.Height * 0.6f / opaque.Height));
-        float w = opaque.Width * k, h = opaque.Height * k;
+        float k = Math.Min(1f, Math.Min(mon.Width * 0.6f / copy.Width,
+                                        mon.Height * 0.6f / copy.Height));
+        float w = copy.Width * k, h = copy.Height * k;
         float x1 = (mon.Width - w) / 2f;
         float y1 = (mon.Height - h) / 2f + 40 * scale;
         Stroke s = new Stroke();
         s.Tool = "image";
-        s.Img = opaque;
+        s.Img = copy;
         s.Pts.Add(new PointF(x1, y1));
         s.Pts.Add(new PointF(x1 + w, y1 + h));
         // Redo history is dropped after the add, because a new stroke starts a new branch.

@@ -18,7 +18,7 @@ namespace ZenriDex
         /// needed for UpdateLayeredWindow, and TRANSPARENT lets mouse input fall through to the
         /// windows below.
         /// </summary>
-        protected override CreateParams CreateParams { get { var cp = base.CreateParams; cp.ExStyle |= 0x00080000 | 0x00000080 | 0x00000020 | 0x00000008 | 0x08000000; return cp; } }
+        protected override CreateParams CreateParams { get { var cp = base.CreateParams; cp.ExStyle |= Native.WS_EX_LAYERED | Native.WS_EX_TOOLWINDOW | Native.WS_EX_TRANSPARENT | Native.WS_EX_TOPMOST | Native.WS_EX_NOACTIVATE; return cp; } }
         protected override bool ShowWithoutActivation { get { return true; } }
         private int size;
         public HaloWindow()
@@ -120,7 +120,7 @@ namespace ZenriDex
     // Transparent outline that traces the captured zone on top of the desktop.
     internal sealed class FollowWindow : Form
     {
-        protected override CreateParams CreateParams { get { var cp = base.CreateParams; cp.ExStyle |= 0x00080000 | 0x00000080 | 0x00000020 | 0x00000008 | 0x08000000; return cp; } }
+        protected override CreateParams CreateParams { get { var cp = base.CreateParams; cp.ExStyle |= Native.WS_EX_LAYERED | Native.WS_EX_TOOLWINDOW | Native.WS_EX_TRANSPARENT | Native.WS_EX_TOPMOST | Native.WS_EX_NOACTIVATE; return cp; } }
         protected override bool ShowWithoutActivation { get { return true; } }
         public Rectangle Target = Rectangle.Empty;
         // the rectangle actually shown: catches up towards Target each frame
@@ -210,7 +210,7 @@ namespace ZenriDex
             PresNative.UpdateLayeredWindow(Handle, sdc, ref pos, ref sz, dc, ref zero, 0, ref b2, 2);
             PresNative.ReleaseDC(IntPtr.Zero, sdc);
             // keep it topmost
-            Native.SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, 0x1 | 0x2 | 0x10 | 0x200);
+            Native.SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, Native.SWP_NOSIZE | Native.SWP_NOMOVE | Native.SWP_NOACTIVATE | 0x200);
         }
     }
 
