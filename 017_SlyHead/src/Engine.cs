@@ -100,11 +100,11 @@ namespace SlyHead {
         private string wMoment = "";
         private long wUntil;
         public string WordsShown = "";
-        public void Say(string t, int ms) { lock (pg) { wMoment = t ?? ""; wUntil = Clock.ElapsedMilliseconds + ms; } }
+        public void Say(string t, int ms) { lock (pointerGate) { wMoment = t ?? ""; wUntil = Clock.ElapsedMilliseconds + ms; } }
         private string WordsNow() {
             if (!WordsOn) return "";
             string m; long until;
-            lock (pg) { m = wMoment; until = wUntil; }
+            lock (pointerGate) { m = wMoment; until = wUntil; }
             // Something just said is shown until it runs out, before any state.
             if (m != "" && Clock.ElapsedMilliseconds < until) return m;
             string st = Status;
@@ -309,7 +309,7 @@ namespace SlyHead {
         public volatile string LastSwitch = "";
         private readonly Dwell dwell = new Dwell();
         private readonly object gate = new object();
-        private readonly object pg = new object();
+        private readonly object pointerGate = new object();
         private int mkState = -1;
         private string mkLetter = "";
         public Bar TheBar;              // repainted when anything on it changes
@@ -541,11 +541,11 @@ namespace SlyHead {
 
         // ---- Marker --------------------------------------------------------
         private void Target(double x, double y, bool on, bool snap) {
-            lock (pg) { tgtX = x; tgtY = y; tgtOn = on; if (snap) snapReq = true; }
+            lock (pointerGate) { tgtX = x; tgtY = y; tgtOn = on; if (snap) snapReq = true; }
         }
         private void Show(int state, int prog) {
             string letter = state == 5 ? "↕" : (ClicksOff && DwellOn) ? "off" : Dragging ? "D!" : Mode == "double" ? "2" : Mode == "right" ? "R" : Mode == "drag" ? "D" : "";
-            lock (pg) { mkState = state; mkProg = prog; mkLetter = letter; }
+            lock (pointerGate) { mkState = state; mkProg = prog; mkLetter = letter; }
         }
         private void PointerLoop(int startX, int startY) {
             int want = startX, wantY = startY;     // where the pointer has been put
@@ -565,7 +565,7 @@ namespace SlyHead {
                 int st, pr; string le;
                 // The snap request is read and cleared under the same lock, so one snap is used
                 // exactly once.
-                lock (pg) { ax = tgtX; ay = tgtY; on = tgtOn; snap = snapReq; snapReq = false;
+                lock (pointerGate) { ax = tgtX; ay = tgtY; on = tgtOn; snap = snapReq; snapReq = false;
                     st = mkState; pr = mkProg; le = mkLetter; }
 
                 // With the pointer as the source, the marker follows it and
@@ -578,7 +578,7 @@ namespace SlyHead {
                     // put is not taken for another mouse.
                     if (Math.Abs(cur.X - want) > 30 || Math.Abs(cur.Y - wantY) > 30) {
                         if (Math.Abs(cur.X - last) > 30 || Math.Abs(cur.Y - lastY) > 30) {
-                            lock (pg) { mouseMoved = true; movedX = cur.X; movedY = cur.Y; tgtOn = false; }
+                            lock (pointerGate) { mouseMoved = true; movedX = cur.X; movedY = cur.Y; tgtOn = false; }
                             // The pointer is left where the other mouse put it, and the next put
                             // starts from there.
                             showX = want = cur.X; showY = wantY = cur.Y; on = false;   // left where it was, not followed
@@ -682,7 +682,7 @@ namespace SlyHead {
                 // Nothing here to calibrate: the request is dropped.
                 if (RecentreAsked || CalibAsked) { RecentreAsked = false; CalibAsked = false; }
                 bool mm; int nx, ny;
-                lock (pg) { mm = mouseMoved; mouseMoved = false; nx = movedX; ny = movedY; }
+                lock (pointerGate) { mm = mouseMoved; mouseMoved = false; nx = movedX; ny = movedY; }
                 // When the pointer is the source, the pointer loop never reports it as moved by
                 // someone else, so there is no pause for it.
                 if (mm && !pointer) {
@@ -886,7 +886,7 @@ namespace SlyHead {
                     // Something else moved the mouse: paused for two seconds,
                     // resuming from where it is now.
                     bool mm; int nx, ny;
-                    lock (pg) { mm = mouseMoved; mouseMoved = false; nx = movedX; ny = movedY; }
+                    lock (pointerGate) { mm = mouseMoved; mouseMoved = false; nx = movedX; ny = movedY; }
                     if (mm) {
                         // Dropping have means the next relative move is not measured against a
                         // head position from before the pause.
@@ -974,11 +974,11 @@ namespace SlyHead {
                         }
                         Target(PosX, PosY, false, false);
                         // Held still long enough, or, after eight seconds, whatever it has.
-                        bool longen = now - calStart >= calMs && calGot >= calMin;   // long enough, and still enough
+                        bool longEnough = now - calStart >= calMs && calGot >= calMin;   // long enough, and still enough
                         // calGo is not reset when stillness breaks. The 8 s therefore runs from
                         // the request, and takes whatever still frames there are.
                         bool timedOut = now - calGo > 8000 && calGot > 0;
-                        if (longen || timedOut) {
+                        if (longEnough || timedOut) {
                             // The face width is kept at 20 or more, because every later offset is
                             // divided by it.
                             cx = calSumX / calGot; cy = calSumY / calGot; calW = Math.Max(20, calSumW / calGot); haveRef = true;
@@ -1040,25 +1040,25 @@ namespace SlyHead {
                                 double ox = (ex - cx) / calW, oy = (ey - cy) / calW;      // head-relative, in face widths
                                 // Each side's measure is positive when the head turns towards that
                                 // side: +ox left, -ox right, -oy top, +oy bottom.
-                                double prog2 = ReachStep == 1 ? ox : ReachStep == 2 ? -ox : ReachStep == 3 ? -oy : oy;
+                                double along = ReachStep == 1 ? ox : ReachStep == 2 ? -ox : ReachStep == 3 ? -oy : oy;
                                 // The head counts as held while it stays within 0.02 face widths,
                                 // counting both axes together. A larger move restarts the 700 ms.
                                 if (reachHeld < 0 || (Math.Abs(ox - reachHeldX) + Math.Abs(oy - reachHeldY)) > 0.02)
                                     { reachHeldX = ox; reachHeldY = oy; reachHeld = now; }
                                 // Progress counts only once the turn is past 0.04 face widths. It
                                 // runs over 700 ms, so 350 ms held shows 50.
-                                ReachProg = prog2 > 0.04 ? (int)Math.Min(100, (now - reachHeld) * 100 / 700) : 0;
+                                ReachProg = along > 0.04 ? (int)Math.Min(100, (now - reachHeld) * 100 / 700) : 0;
                                 if (now - prevReachPrint >= 500) {
                                     prevReachPrint = now;
-                                    Log.Line("reach " + ReachSides[ReachStep] + ": offset " + F3(ox) + "," + F3(oy) + " along " + F3(prog2) + " held " + (reachHeld >= 0 ? now - reachHeld : 0) + " ms");
+                                    Log.Line("reach " + ReachSides[ReachStep] + ": offset " + F3(ox) + "," + F3(oy) + " along " + F3(along) + " held " + (reachHeld >= 0 ? now - reachHeld : 0) + " ms");
                                 }
                                 // A turn held the other way is worth saying, once per side.
-                                if (prog2 < -0.06 && now - reachHeld >= 700 && reachSk[ReachStep] == 0) {
+                                if (along < -0.06 && now - reachHeld >= 700 && reachSk[ReachStep] == 0) {
                                     reachSk[ReachStep] = 1;
-                                    Log.Line("reach " + ReachSides[ReachStep] + ": a turn held the OTHER way (" + F3(prog2) + "): the patch jumped, or the camera is mirrored");
+                                    Log.Line("reach " + ReachSides[ReachStep] + ": a turn held the OTHER way (" + F3(along) + "): the patch jumped, or the camera is mirrored");
                                 }
                                 // A turn held still for 0.7 s is this side's reach.
-                                if (prog2 > 0.04 && now - reachHeld >= 700) { reachV[ReachStep] = prog2; done = true; }
+                                if (along > 0.04 && now - reachHeld >= 700) { reachV[ReachStep] = along; done = true; }
                             } else if (now - prevReachPrint >= 500) {
                                 prevReachPrint = now;
                                 Log.Line("reach " + ReachSides[ReachStep] + ": " + (ok ? "the patch was put back on the face (" + cam.PutBacks + " so far)" : "no face"));

@@ -624,8 +624,7 @@ namespace SlyHead {
             OneEuro f = new OneEuro(0.8, 0.08);
             StringBuilder o = new StringBuilder();
             double[] xs = { 100, 100.4, 99.7, 100.2, 99.9, 130, 130, 130, 130 };
-            foreach (double x0 in xs) {
-                double x = x0;
+            foreach (double x in xs) {
                 // 1.0 / 15 is the time step between samples: fifteen samples a second.
                 o.Append(o.Length > 0 ? " " : "").Append(f.Filter(x, 1.0 / 15).ToString("0.0", ci));
             }
