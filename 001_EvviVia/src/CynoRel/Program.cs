@@ -89,7 +89,7 @@ namespace CynoRel
             {
                 // Output is read to the end before waiting. Waiting first could leave the engine
                 // blocked on a full pipe.
-                var outTask = p.StandardOutput.ReadToEnd();
+                var output = p.StandardOutput.ReadToEnd();
                 // After 30 seconds the engine is killed. An error from Kill, as when it has just
                 // exited, is ignored.
                 if (!p.WaitForExit(30000))
@@ -97,7 +97,7 @@ namespace CynoRel
                     try { p.Kill(); } catch (Exception) { }
                     throw new DavException("the calendar engine did not answer", 0);
                 }
-                return outTask.Trim();
+                return output.Trim();
             }
         }
 
@@ -218,8 +218,7 @@ namespace CynoRel
                     if (parts[1].StartsWith("P", StringComparison.OrdinalIgnoreCase))
                     {
                         // For example, ...T090000Z/PT1H30M ends 90 minutes after its start.
-                        var d = Dur(parts[1]);
-                        end = start + d;
+                        end = start + Dur(parts[1]);
                     }
                     else if (!TryStamp(parts[1], out end)) continue;
                     // The start's Z decides for both ends; UTC periods are turned into local time.
@@ -495,29 +494,29 @@ namespace CynoRel
                 Span pick = null;
                 for (int k = 0, reach = span; k < reach && pick == null; k++)
                 {
-                    var base2 = day.AddDays(k);
-                    int wd = (int)base2.DayOfWeek;
+                    var candidateDay = day.AddDays(k);
+                    int wd = (int)candidateDay.DayOfWeek;
                     string dn = wd.ToString(Inv), iso = wd == 0 ? "7" : dn;
                     // A non-working day does not count toward --span: this task's reach grows by
                     // one, and the search stops once it passes 10.
                     if (days.IndexOf(dn, StringComparison.Ordinal) < 0 && days.IndexOf(iso, StringComparison.Ordinal) < 0) { reach++; if (reach > 10) break; continue; }
 
-                    var dayStart = base2.AddHours(ds);
-                    var dayEnd = base2.AddHours(de);
+                    var dayStart = candidateDay.AddHours(ds);
+                    var dayEnd = candidateDay.AddHours(de);
                     var cur = dayStart;
                     // Only today starts after now, rounded up to the step: 10:07 with step 15
                     // gives 10:15.
-                    if (now > cur && base2 == now.Date)
+                    if (now > cur && candidateDay == now.Date)
                     {
-                        double wasted = (now - base2).TotalMinutes;
-                        cur = base2.AddMinutes(Math.Ceiling(wasted / step) * step);
+                        double wasted = (now - candidateDay).TotalMinutes;
+                        cur = candidateDay.AddMinutes(Math.Ceiling(wasted / step) * step);
                     }
-                    for (var e2 = cur; e2.AddMinutes(est) <= dayEnd; e2 = e2.AddMinutes(step))
+                    for (var slotStart = cur; slotStart.AddMinutes(est) <= dayEnd; slotStart = slotStart.AddMinutes(step))
                     {
-                        var e3 = e2.AddMinutes(est);
+                        var slotEnd = slotStart.AddMinutes(est);
                         bool clash = false;
-                        foreach (var b in busy) if (e2 < b.E && e3 > b.S) { clash = true; break; }
-                        if (!clash) { pick = new Span(e2, e3); break; }
+                        foreach (var b in busy) if (slotStart < b.E && slotEnd > b.S) { clash = true; break; }
+                        if (!clash) { pick = new Span(slotStart, slotEnd); break; }
                     }
                 }
 
@@ -634,8 +633,8 @@ namespace CynoRel
             var body = new StringBuilder();
             string subject, to, file2;
             var organizer = "";
-            var organiser = Json.Sub(item, "organizer");
-            if (organiser != null) organizer = Json.Str(organiser, "email", "");
+            var organizerInfo = Json.Sub(item, "organizer");
+            if (organizerInfo != null) organizer = Json.Str(organizerInfo, "email", "");
 
             var people = new List<string>();
             var named = new List<string>();
@@ -840,8 +839,7 @@ namespace CynoRel
         private static string Slug(string s)
         {
             var sb = new StringBuilder();
-            var lower = s.ToLowerInvariant();
-            foreach (var c in lower)
+            foreach (var c in s.ToLowerInvariant())
             {
                 // Only ASCII letters and digits are kept; runs of anything else become one '-'.
                 // "Café Team" gives "caf-team". At most 32 characters, and "list" when nothing is
@@ -1446,7 +1444,7 @@ namespace CynoRel
             {
                 var dav = new DavClient(a.Server, a.User, a.Pass);
                 var skip = Skipped(a);
-                string AuthError = "";
+                string accountError = "";
                 var liveDirs = new List<string>();
                 var byHref = new Dictionary<string, string>();
                 foreach (var d in CalendarDirs())
@@ -1458,7 +1456,7 @@ namespace CynoRel
                     // no second folder is made for it.
                     byHref[DavClient.Key(a.Server, ini["href"])] = d;
                 }
-                // Any DavException here, not only a bad password, lands in AuthError. Every
+                // Any DavException here, not only a bad password, lands in accountError. Every
                 // calendar of this account then reports it and none is synced this run.
                 try
                 {
@@ -1480,7 +1478,7 @@ namespace CynoRel
                         }
                     }
                 }
-                catch (DavException e) { AuthError = e.Message; }
+                catch (DavException e) { accountError = e.Message; }
 
                 foreach (var dir in liveDirs)
                 {
@@ -1488,7 +1486,7 @@ namespace CynoRel
                     // --cal is matched against the folder name, as Connect reports it in "id".
                     if (only != "" && Path.GetFileName(dir) != only) continue;
                     var rep = new Report();
-                    string err = AuthError;
+                    string err = accountError;
                     if (err == "")
                     {
                         try
