@@ -130,11 +130,11 @@ internal class Home
             if (uid.Length == 0 || name.Length == 0) throw new ArgumentException("device " + ep + " needs an id and a name");
             devs.Add(Obj("ep", ep, "kind", kind, "uid", uid, "name", name));
         }
-        string home = Clean(Str(c, "label"), 32);
+        string askedLabel = Clean(Str(c, "label"), 32);
         lock (gate)
         {
             // An empty label falls back to the machine name, also cut to 32 characters.
-            label = home.Length > 0 ? home : Clean(Environment.MachineName, 32);
+            label = askedLabel.Length > 0 ? askedLabel : Clean(Environment.MachineName, 32);
             devices = devs;
             detail = Bool(c, "detail");
             wanted = true;
