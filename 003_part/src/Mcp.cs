@@ -2030,7 +2030,7 @@ static class Mcp
         }
         if (which == "version")
         {
-            byte[] vb = Encoding.ASCII.GetBytes("2.0.2\n");
+            byte[] vb = Encoding.ASCII.GetBytes(BuildInfo.AppVersion + "\n");
             System.Console.OpenStandardOutput().Write(vb, 0, vb.Length);
             return 0;
         }
@@ -2049,7 +2049,7 @@ static class Mcp
         JObj o = new JObj();
         o["name"] = "slypilot";
         o["title"] = "SlyPilot Desktop Helpers";
-        o["version"] = "2.0.2";
+        o["version"] = BuildInfo.AppVersion;
         return o;
     }
 

@@ -718,7 +718,7 @@ class Server
 				var matrix = Qr.Encode(url);
 				if (matrix == null) { Event("e", "pair.error", "why", "qr"); return; }
 				using (var b = Qr.ToBitmap(matrix, 8)) b.Save(png, ImageFormat.Png);
-				Event("e", "pair.code", "url", url, "png", png, "secs", 120);
+				Event("e", "pair.code", "url", url, "png", png, "secs", Pairing.SecretSeconds);
 				Util.Log("pairing code made for " + ip);
 				return;
 			}
