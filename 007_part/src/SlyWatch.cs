@@ -260,7 +260,7 @@ static class SlyWatch {
         // Waiting and ending the process need only SYNCHRONIZE and TERMINATE.
         IntPtr proc = OpenProcess(0x100000 /*SYNCHRONIZE*/ | 1 /*TERMINATE*/, false, pid);
         if (proc == IntPtr.Zero) return 1;
-        long mute = 0, traffic = 0, busy = 0, now = 0;
+        long lastPoll = 0, silentSince = 0, busy = 0, now = 0;
         int closedSecs = 0;
         int crumbSeq = 0;
         int secs = 0;
@@ -294,8 +294,8 @@ static class SlyWatch {
                 // every thread 40 frames. The Join limit means a stuck stack walk cannot hold up
                 // the termination below, and a background thread cannot keep the watchdog alive
                 // after return.
-                try { var lz = new Thread(delegate() { LogStacks(pid, IntPtr.Zero, true); });
-                    lz.IsBackground = true; lz.Start(); lz.Join(8000); } catch { }
+                try { var stackThread = new Thread(delegate() { LogStacks(pid, IntPtr.Zero, true); });
+                    stackThread.IsBackground = true; stackThread.Start(); stackThread.Join(8000); } catch { }
                 TerminateProcess(proc, 1);
                 // TerminateProcess returns before the process is gone. Waiting keeps a new
                 // instance from starting beside the old one.
@@ -307,15 +307,16 @@ static class SlyWatch {
             IntPtr result;
             IntPtr sent = SendMessageTimeout(hwnd, 0 /*WM_NULL*/, IntPtr.Zero, IntPtr.Zero,
                 0x0002 /*SMTO_ABORTIFHUNG*/, 3000, out result);
-            // The +1 keeps now above zero, because mute and traffic use 0 to mean "not set yet".
+            // The +1 keeps now above zero, because lastPoll and silentSince use 0 to mean "not set
+            // yet".
             now = uptime.ElapsedMilliseconds + 1;
             // The first poll adds nothing, and a gap is capped at 5000 ms: if this loop itself was
             // held up for 12 s, busy grows by only 5 s, so a pause of the watchdog alone cannot
             // end SlyPilot.
-            long dt = (mute == 0) ? 0L : Math.Min(5000L, now - mute);
-            mute = now;
+            long dt = (lastPoll == 0) ? 0L : Math.Min(5000L, now - lastPoll);
+            lastPoll = now;
             if (sent != IntPtr.Zero) {
-                traffic = 0;
+                silentSince = 0;
                 if (beat == IntPtr.Zero) beat = OpenBeat(pid);
                 if (beat == IntPtr.Zero) continue;
                 int seq = Marshal.ReadInt32(beat, 0);
@@ -338,12 +339,12 @@ static class SlyWatch {
                 stalled = true;
                 break;
             }
-            if (traffic == 0) traffic = now;
-            if (now - traffic >= limitMs) break;
+            if (silentSince == 0) silentSince = now;
+            if (now - silentSince >= limitMs) break;
         }
         if (!stalled) {
             // For a hang, the seconds count from the first missed answer.
-            secs = (int)((now - traffic) / 1000);
+            secs = (int)((now - silentSince) / 1000);
             reason = "has not answered for " + secs + " seconds";
             if (beat == IntPtr.Zero) beat = OpenBeat(pid);
             if (beat != IntPtr.Zero) LogCrumb(beat);
@@ -354,8 +355,8 @@ static class SlyWatch {
         Log("WATCHDOG: SlyPilot (process " + pid + ") " + reason + "; ending it"
             + (closing ? " (it was closing: not started again)" : ""));
         // The main thread's own stack alongside what SlyPilot said it was doing.
-        try { var lz = new Thread(delegate() { LogStacks(pid, hwnd, false); });
-            lz.IsBackground = true; lz.Start(); lz.Join(6000); } catch { }
+        try { var stackThread = new Thread(delegate() { LogStacks(pid, hwnd, false); });
+            stackThread.IsBackground = true; stackThread.Start(); stackThread.Join(6000); } catch { }
         // Keys are released before the process ends.
         ReleaseKeys();
         TerminateProcess(proc, 1);

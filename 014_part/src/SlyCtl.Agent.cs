@@ -106,10 +106,10 @@ internal static class AgentLink
         if (String.IsNullOrEmpty(name)) name = Environment.MachineName;
         // Characters outside letters, digits, _ and - become "_": "DESK 1" → SlyPilot.DESK_1.ini.
         name = Regex.Replace(name, "[^A-Za-z0-9_-]", "_");
-        string upport = Path.Combine(dir, "SlyPilot." + name + ".ini");
+        string primary = Path.Combine(dir, "SlyPilot." + name + ".ini");
         string shared = Path.Combine(dir, "SlyPilot.ini");
         string legacy = Path.Combine(dir, "VirtualDesktopSwitch.ini");
-        if (File.Exists(upport)) return upport;
+        if (File.Exists(primary)) return primary;
         // The legacy file is used only when the shared file is missing. If neither exists, the
         // shared path is still returned and reads from it yield defaults.
         if (!File.Exists(shared) && File.Exists(legacy)) return legacy;
