@@ -78,15 +78,7 @@ namespace SlyShot.Rec
         // thread of its own.
         void PrepareRecorder()
         {
-            if (rec != null)
-            {
-                // Stopped is cleared before Stop, so the old recorder finishing can never reach
-                // Done and end this session.
-                Recorder old = rec; old.Stopped = null; old.Stop();
-                // Up to ten seconds is allowed for the old recorder to finish before it is
-                // disposed, off the UI thread.
-                Task.Run(delegate { old.Join(10000); old.Dispose(); });
-            }
+            if (rec != null) DropRecorder();
             rec = new Recorder(opt)
             {
                 Stopped = delegate(RecResult r)
@@ -98,6 +90,16 @@ namespace SlyShot.Rec
                 },
             };
             rec.Prepare();
+        }
+
+        // rec is nulled and Stopped cleared before Stop, so the old recorder finishing can never
+        // reach Done and end this session. Up to ten seconds is allowed for it to finish before
+        // it is disposed, off the UI thread.
+        void DropRecorder()
+        {
+            Recorder old = rec; rec = null; old.Stopped = null;
+            old.Stop();
+            Task.Run(delegate { old.Join(10000); old.Dispose(); });
         }
 
         public void Show(bool auto, int countdownSec)
@@ -163,9 +165,7 @@ namespace SlyShot.Rec
             {
                 Log.Line("SlyShot: recording could not start: " + ex.Message);
                 State = "done";
-                Recorder old = rec; rec = null; old.Stopped = null;
-                try { old.Stop(); } catch { }
-                Task.Run(delegate { old.Join(10000); old.Dispose(); });
+                DropRecorder();
                 Close();
                 app.Send(Json.Obj("e", "rec.error", "why", ex.Message));
                 app.SessionEnded(this);
@@ -243,14 +243,8 @@ namespace SlyShot.Rec
             // Once capture has started, cancel keeps what was recorded, the same as stop.
             if (State != "ready") { Stop(); return; }
             State = "done";
-            if (rec != null)
-            {
-                // rec is nulled and Stopped cleared, so Done never runs for this recorder. The
-                // session ends below instead.
-                Recorder old = rec; rec = null; old.Stopped = null;
-                old.Stop();
-                Task.Run(delegate { old.Join(10000); old.Dispose(); });
-            }
+            // Done never runs for a dropped recorder. The session ends below instead.
+            if (rec != null) DropRecorder();
             Close();
             app.Send(Json.Obj("e", "rec.cancelled"));
             app.SessionEnded(this);
