@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -547,12 +548,7 @@ namespace PriraRa
                             if (ri != null) { var rp2 = PimTime.Parse(ri); if (rp2 != null && rp2.Wall >= ridMaster) carry.Add(hc); }
                         }
                         if (master.Get("RRULE") != null) master.Set("RRULE", RuleCut(r, ridMaster, start0, allDay));
-                        foreach (var a in master.All("EXDATE"))
-                        {
-                            var pp = PimTime.Parse(a);
-                            if (pp != null && pp.Wall >= ridMaster) master.Items.Remove(a);
-                        }
-                        foreach (var a in master.All("RDATE"))
+                        foreach (var a in master.All("EXDATE").Concat(master.All("RDATE")))
                         {
                             var pp = PimTime.Parse(a);
                             if (pp != null && pp.Wall >= ridMaster) master.Items.Remove(a);
@@ -635,12 +631,7 @@ namespace PriraRa
                 if (Math.Abs((ridMaster - start0.Wall).TotalMinutes) < 1)
                 { PimStore.Put(path, null); PimStore.Refresh(); return; }
                 if (master.Get("RRULE") != null) master.Set("RRULE", RuleCut(master.Text("RRULE"), ridMaster, start0, allDay));
-                foreach (var a in master.All("EXDATE"))
-                {
-                    var p = PimTime.Parse(a);
-                    if (p != null && p.Wall >= ridMaster) master.Items.Remove(a);
-                }
-                foreach (var a in master.All("RDATE"))
+                foreach (var a in master.All("EXDATE").Concat(master.All("RDATE")))
                 {
                     var p = PimTime.Parse(a);
                     if (p != null && p.Wall >= ridMaster) master.Items.Remove(a);
