@@ -76,13 +76,13 @@ public class PriraRaTests
     public void FollowingSplitAndDeleteKeepEachExtraDateInOneSeries()
     {
         Pim("event list --from 20261116 --to 20261117");
-        string cal = Path.Combine(data, "Pim", "calendars", "calendar");
-        File.WriteAllText(Path.Combine(cal, "s.ics"), "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nBEGIN:VEVENT\r\nUID:s\r\n" +
+        string cal = Path.Combine("Pim", "calendars", "calendar");
+        Ics(Path.Combine(cal, "s.ics"), "BEGIN:VEVENT\r\nUID:s\r\n" +
             "DTSTART;TZID=Europe/London:20261116T093000\r\nDTEND;TZID=Europe/London:20261116T094500\r\nRRULE:FREQ=DAILY;COUNT=2\r\n" +
-            "RDATE;TZID=Europe/London:20261120T093000\r\nSUMMARY:Standup\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
-        File.WriteAllText(Path.Combine(cal, "d.ics"), "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nBEGIN:VEVENT\r\nUID:d\r\n" +
+            "RDATE;TZID=Europe/London:20261120T093000\r\nSUMMARY:Standup\r\nEND:VEVENT\r\n");
+        Ics(Path.Combine(cal, "d.ics"), "BEGIN:VEVENT\r\nUID:d\r\n" +
             "DTSTART;TZID=Europe/London:20261116T120000\r\nDTEND;TZID=Europe/London:20261116T130000\r\nRDATE;TZID=Europe/London:20261118T120000\r\n" +
-            "RDATE;TZID=Europe/London:20261120T120000\r\nSUMMARY:Lunch\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
+            "RDATE;TZID=Europe/London:20261120T120000\r\nSUMMARY:Lunch\r\nEND:VEVENT\r\n");
         string later = Field(Pim("event set --id s --rid 20261117T0930 --scope following --title Later"), "new");
         Pim("event delete --id d --rid 20261118T1200 --scope following");
         var events = Regex.Matches(Pim("event list --from 20261116 --to 20261130"), "\"id\":\"([^\"]*)\",\"rid\":\"[^\"]*\",\"title\":\"([^\"]*)\",\"start\":\"([^\"]*)\"")
