@@ -45,13 +45,16 @@ public class EvviViaTests
     public void EditSimPlansDeleteReplaceSelectAndMiss()
     {
         string o = Tool("edit-test sim", "The quick brown fox jumps^ || delete brown\nThe quick brown fox^ || replace quick with slow\n" +
-            "The @@quick@@ brown fox || delete that\nThe quick brown fox^ || select lazy dog\nThe quick brown fox^ || delete the second character\n");
+            "The @@quick@@ brown fox || delete that\nThe quick brown fox^ || select lazy dog\nThe quick brown fox^ || delete the second character\n" +
+            "The quick brown fox jumps^ || delete the last few words I said\nThree or a few^ || select few\n");
         Assert.Equal(new[] {
             "The quick brown fox jumps^ || delete brown => The quick ^fox jumps  [1 match]",
             "The quick brown fox^ || replace quick with slow => The slow^ brown fox  [1 match]",
             "The @@quick@@ brown fox || delete that => The ^brown fox  [1 match]",
             "The quick brown fox^ || select lazy dog => err I could not find \"lazy dog\"",
-            "The quick brown fox^ || delete the second character => T^e quick brown fox  [1 match]" }, Lines(o));
+            "The quick brown fox^ || delete the second character => T^e quick brown fox  [1 match]",
+            "The quick brown fox jumps^ || delete the last few words I said => The quick ^  [1 match]",
+            "Three or a few^ || select few => Three or a @@few@@  [1 match]" }, Lines(o));
     }
 
     [Fact]

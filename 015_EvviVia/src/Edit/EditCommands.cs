@@ -34,7 +34,7 @@
                 for (int i = 2; i < tens.Length; i++) d[tens[i]] = i * 10;
                 // Keys are looked up against the whole trimmed input, so "a couple of" works only
                 // as the entire count string.
-                d["a"] = 1; d["an"] = 1; d["single"] = 1; d["couple"] = 2; d["a couple of"] = 2;
+                d["a"] = 1; d["an"] = 1; d["single"] = 1; d["couple"] = 2; d["a couple of"] = 2; d["few"] = 3;
                 return d;
             }
 

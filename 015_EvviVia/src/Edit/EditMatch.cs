@@ -37,10 +37,10 @@ namespace EvviVia.Edit
             for (int i = 0; i < t.Count; i++)
             {
                 int v = EditCommands.ParseCount(t[i].N);
-                // Tokens already starting with a digit keep their text. "a", "an", "single" and
-                // "couple" stay words, so phrases like "a word" still match as written.
+                // Tokens already starting with a digit keep their text. "a", "an", "single",
+                // "couple" and "few" stay words, so phrases like "a word" still match as written.
                 if (v >= 0 && !Regex.IsMatch(t[i].N, @"^\d") && t[i].N != "a" && t[i].N != "an"
-                    && t[i].N != "single" && t[i].N != "couple")
+                    && t[i].N != "single" && t[i].N != "couple" && t[i].N != "few")
                 {
                     int s = t[i].S;
                     int e = t[i].E;
